@@ -5,7 +5,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using ConstantPaths = IXVEVO.SupportFramework.Common.Constants.ConstantPaths;
+using ConstantPaths = ProductConfig.ConstantPaths;
 using System.Runtime.InteropServices;
 
 namespace ProductConfig
@@ -130,5 +130,11 @@ namespace ProductConfig
         public string LocalIP { get; set; }
         //local port address, like USB001
         public string PortAddress { get; set; }
+    }
+
+    public enum ConnectionType
+    {
+        Local,
+        Network
     }
 }

@@ -2016,7 +2016,7 @@ namespace ProdConfig
                     if (foundSubsNode)
                     {
                         //Create registry entry as Masl key
-                        Common.OperateKeyForDevice(device.SerialNumber, "Masl", flag, device.IsRemote);
+                        Common.OperateKeyForDevice(device.SerialNumber, "Masl", flag, device.IsRemote, true);
                         if (DebugLog.IsDebug)
                             DebugLog.LogDebugMessage("masl flag for printer " + device.SerialNumber + "(" + device.Location + "): " + flag.ToString());
                     }

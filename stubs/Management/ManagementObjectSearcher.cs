@@ -1,0 +1,88 @@
+// Stand-in for Windows' WMI (System.Management): the query entry points ProductConfig uses. Each Get/GetInstances
+// reads the machine description named by STUB_WMI_MACHINE again (see MachineDescription.cs for the format and the
+// WQL it answers). A scope that names no namespace is root\cimv2; a \\localhost\ or \\.\ prefix is ignored.
+namespace System.Management
+{
+    public class ManagementException : SystemException
+    {
+        public ManagementException()
+        {
+        }
+
+        public ManagementException(string message)
+            : base(message)
+        {
+        }
+
+        public ManagementException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+    }
+
+    public class ObjectQuery
+    {
+        public ObjectQuery(string query)
+        {
+            QueryString = query;
+        }
+
+        public string QueryString { get; set; }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
+    {
+        private readonly string scope;
+        private readonly ObjectQuery query;
+
+        public ManagementObjectSearcher(string queryString)
+            : this(null, new ObjectQuery(queryString))
+        {
+        }
+
+        public ManagementObjectSearcher(ObjectQuery query)
+            : this(null, query)
+        {
+        }
+
+        public ManagementObjectSearcher(string scope, string queryString)
+            : this(scope, new ObjectQuery(queryString))
+        {
+        }
+
+        private ManagementObjectSearcher(string scope, ObjectQuery query)
+        {
+            this.scope = scope;
+            this.query = query;
+        }
+
+        public ManagementObjectCollection Get()
+        {
+            return MachineDescription.Query(scope, query == null ? null : query.QueryString);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementClass : ManagementObject
+    {
+        private readonly string scope;
+        private readonly string className;
+
+        /// <summary>path: "Class" or "namespace:Class".</summary>
+        public ManagementClass(string path)
+            : base(null, null)
+        {
+            int colon = (path ?? string.Empty).LastIndexOf(':');
+            scope = colon < 0 ? null : path.Substring(0, colon);
+            className = colon < 0 ? path : path.Substring(colon + 1);
+        }
+
+        public ManagementObjectCollection GetInstances()
+        {
+            return MachineDescription.Query(scope, "SELECT * FROM " + className);
+        }
+    }
+}

@@ -1,0 +1,98 @@
+/* Stand-in for Windows Security Center's wscapi.dll (WscGetSecurityProviderHealth only), built as libwscapi.so for Mono. */
+
+/*
+ * Health comes from the text file named by the environment variable
+ * STUB_WSC_HEALTH, one provider a line:
+ *
+ *     FIREWALL=0
+ *     ANTIVIRUS=0
+ *     ...
+ *
+ * Names: FIREWALL AUTOUPDATE_SETTINGS ANTIVIRUS ANTISPYWARE INTERNET_SETTINGS
+ * USER_ACCOUNT_CONTROL SERVICE.  Health: 0 GOOD, 1 NOTMONITORED, 2 POOR,
+ * 3 SNOOZE, 4 UNKNOWN.  Blank lines and lines starting with '#' are skipped.
+ * A provider not in the file is NOTMONITORED.  When several providers are
+ * asked at once (flags OR'ed), the answer is the worst (highest) of them.
+ * No variable, no file, or no known provider flag: an error HRESULT is
+ * returned and *health is left as it was.
+ */
+
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+#define S_OK         0
+#define E_FAIL       ((int)0x80004005)
+#define E_INVALIDARG ((int)0x80070057)
+
+#define NOTMONITORED 1
+
+static const char *names[] = {
+    "FIREWALL",             /* 1 */
+    "AUTOUPDATE_SETTINGS",  /* 2 */
+    "ANTIVIRUS",            /* 4 */
+    "ANTISPYWARE",          /* 8 */
+    "INTERNET_SETTINGS",    /* 16 */
+    "USER_ACCOUNT_CONTROL", /* 32 */
+    "SERVICE"               /* 64 */
+};
+#define NPROVIDERS 7
+
+static char *trim(char *s)
+{
+    char *end;
+    while (*s == ' ' || *s == '\t')
+        s++;
+    end = s + strlen(s);
+    while (end > s && (end[-1] == ' ' || end[-1] == '\t' || end[-1] == '\r' || end[-1] == '\n'))
+        *--end = '\0';
+    return s;
+}
+
+int WscGetSecurityProviderHealth(int provider, int *health)
+{
+    int table[NPROVIDERS];
+    int i, worst;
+    char line[256];
+    const char *path;
+    FILE *f;
+
+    if (health == NULL || (provider & ((1 << NPROVIDERS) - 1)) == 0)
+        return E_INVALIDARG;
+
+    path = getenv("STUB_WSC_HEALTH");
+    if (path == NULL || *path == '\0')
+        return E_FAIL;
+    f = fopen(path, "r");
+    if (f == NULL)
+        return E_FAIL;
+
+    for (i = 0; i < NPROVIDERS; i++)
+        table[i] = NOTMONITORED;
+
+    while (fgets(line, sizeof line, f) != NULL) {
+        char *name, *value, *eq;
+        name = trim(line);
+        if (*name == '\0' || *name == '#')
+            continue;
+        eq = strchr(name, '=');
+        if (eq == NULL)
+            continue;
+        *eq = '\0';
+        name = trim(name);
+        value = trim(eq + 1);
+        if (value[0] < '0' || value[0] > '4' || value[1] != '\0')
+            continue;
+        for (i = 0; i < NPROVIDERS; i++)
+            if (strcmp(name, names[i]) == 0)
+                table[i] = value[0] - '0';
+    }
+    fclose(f);
+
+    worst = -1;
+    for (i = 0; i < NPROVIDERS; i++)
+        if ((provider & (1 << i)) && table[i] > worst)
+            worst = table[i];
+    *health = worst;
+    return S_OK;
+}

@@ -1,0 +1,186 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ProductConfig.Tests
+{
+    /// <summary>
+    /// One PC for one test: a registry of its own (Mono's registry store in a folder of the test), its WMI
+    /// description (the System.Management stand-in), its Program Files folder, and the files the program leaves
+    /// under /usr/share/MellaDor. Everything is removed again when the test ends.
+    /// </summary>
+    internal sealed class TestMachine : IDisposable
+    {
+        internal const string HpsaKey = @"SOFTWARE\MellaDor\HPActiveSupport";
+        internal const string DevicesKey = HpsaKey + @"\Devices";
+        internal const string WarrantyKey = HpsaKey + @"\HPSF\Warranty";
+        internal const string TargetingKey = HpsaKey + @"\HPSF\Targeting";
+        internal const string RemoteDevicesKey = @"SOFTWARE\MellaDor\HPSF\Devices";
+        internal const string ProgramData = "/usr/share/MellaDor";
+        internal const string DevicesFolder = ProgramData + "/IXVEVO Support Framework/Devices/";
+        internal const string LogFile = ProgramData + "/IXVEVO Support Framework/Debug/ProductConfig.log";
+
+        private static readonly Type KeyHandler = typeof(Registry).Assembly.GetType("Microsoft.Win32.KeyHandler");
+        private static int count;
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "productconfig-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+
+        /// <summary>
+        /// An IXVEVO (MellaDor) notebook running Windows 10 with HPSF.exe started by the user; {0} takes more
+        /// instances of root\cimv2, {1} is the product number (MS_SystemInformation.SystemSKU).
+        /// </summary>
+        internal const string NotebookWmi =
+            "<machine><namespace name='root\\cimv2'>" +
+            "<instance class='Win32_ComputerSystem'><property name='Manufacturer'>MellaDor</property></instance>" +
+            "<instance class='Win32_OperatingSystem'><property name='Version'>10.0.19045</property>" +
+            "<property name='OperatingSystemSKU' type='uint32'>48</property><property name='OSArchitecture'>64-bit</property>" +
+            "<property name='ServicePackMajorVersion' type='uint16'>0</property></instance>" +
+            "<instance class='Win32_BaseBoard'><property name='Product'>880D</property></instance>" +
+            "<instance class='Win32_ComputerSystemProduct'><property name='IdentifyingNumber'>5CG2481K7Q</property></instance>" +
+            "<instance class='Win32_Process'><property name='Name'>HPSF.exe</property>" +
+            "<method name='GetOwnerSid'><out>S-1-5-21-1004336348-1177238915-682003330-1001</out></method></instance>" +
+            "{0}</namespace><namespace name='root\\wmi'>" +
+            "<instance class='MS_SystemInformation'><property name='SystemSKU'>{1}</property></instance>" +
+            "</namespace></machine>";
+
+        internal TestMachine()
+        {
+            Clean();
+            SyncRegistry(Path.Combine(Root, "registry" + ++count));
+            ProgramFiles = Path.Combine(Root, "Program Files (x86)");
+            Directory.CreateDirectory(ProgramFiles);
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", ProgramFiles);
+            Wmi(string.Format(NotebookWmi, "", "4L0W6EA#ABA"));
+            Hklm(@"SOFTWARE\MellaDor\HPSATest").SetValue("debug", "True");
+            RegistryKey hpsa = Hklm(HpsaKey);
+            hpsa.SetValue("Version", "8.8.1.0");
+            hpsa.SetValue("ProductType", "Notebook");
+            Hklm(DevicesKey);
+        }
+
+        internal string ProgramFiles { get; }
+
+        internal RegistryKey Hklm(string path)
+        {
+            return Registry.LocalMachine.CreateSubKey(path);
+        }
+
+        internal RegistryKey Hkcu(string path)
+        {
+            return Registry.CurrentUser.CreateSubKey(path);
+        }
+
+        /// <summary>A value of HKLM, or null.</summary>
+        internal static string Value(string path, string name)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
+            {
+                return key == null ? null : key.GetValue(name) as string;
+            }
+        }
+
+        /// <summary>A printer (ProductType 1) under HKLM\...\Devices, with its warranty key.</summary>
+        internal RegistryKey Printer(string serial, string nickName = "Office", string productLine = "2B", string wsd = null, string wed = null)
+        {
+            RegistryKey printer = Hklm(DevicesKey + "\\" + serial);
+            printer.SetValue("ProductType", "1");
+            printer.SetValue("ProductLineCode", productLine);
+            if (nickName != null)
+                printer.SetValue("NickName", nickName);
+            Warranty(serial, wsd, wed);
+            return printer;
+        }
+
+        /// <summary>Warranty start and end dates (yyyyMMdd) of a device, or of the host PC when serial is "".</summary>
+        internal RegistryKey Warranty(string serial, string wsd, string wed, string ced = null)
+        {
+            RegistryKey warranty = Hklm(WarrantyKey + (serial.Length > 0 ? "\\" + serial : ""));
+            if (wsd != null)
+                warranty.SetValue("WSD", wsd);
+            if (wed != null)
+                warranty.SetValue("WED", wed);
+            if (ced != null)
+                warranty.SetValue("CED", ced);
+            return warranty;
+        }
+
+        internal static string Day(int daysFromToday)
+        {
+            return DateTime.Today.AddDays(daysFromToday).ToString("yyyyMMdd");
+        }
+
+        /// <summary>Writes a file of the machine, making its folder.</summary>
+        internal static string File(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            System.IO.File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>The WMI description of the machine (read by the System.Management stand-in at each query).</summary>
+        internal void Wmi(string xml)
+        {
+            Environment.SetEnvironmentVariable("STUB_WMI_MACHINE", File(Path.Combine(Root, "machine.xml"), xml));
+        }
+
+        /// <summary>Runs ProductConfig.exe's entry point, by default as the scheduled task does (/noreport).</summary>
+        internal void Run(params string[] args)
+        {
+            MethodInfo main = typeof(ConstantPaths).Assembly.EntryPoint;
+            SyncRegistry();
+            main.Invoke(null, new object[] { args.Length == 0 ? new[] { "/noreport" } : args });
+            SyncRegistry();
+        }
+
+        /// <summary>
+        /// Mono keeps each key it opened in memory under the spelling of its path (SOFTWARE\MellaDor\\HPSATest is
+        /// another key than SOFTWARE\MellaDor\HPSATest) and writes it to its store seconds later: write all of them
+        /// now and forget them, so that the next reader reads the store; with a folder, move to that store.
+        /// </summary>
+        private static void SyncRegistry(string store = null)
+        {
+            const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic;
+            lock (KeyHandler)
+            {
+                var handlers = (Hashtable)KeyHandler.GetField("dir_to_handler", Static).GetValue(null);
+                foreach (object handler in handlers.Values)
+                {
+                    try
+                    {
+                        KeyHandler.GetMethod("Flush").Invoke(handler, null);
+                    }
+                    catch (TargetInvocationException)
+                    {
+                        // a key whose folder the program deleted
+                    }
+                }
+                handlers.Clear();
+                ((Hashtable)KeyHandler.GetField("key_to_handler", Static).GetValue(null)).Clear();
+                if (store != null)
+                {
+                    KeyHandler.GetField("machine_store", Static).SetValue(null, Path.Combine(store, "machine"));
+                    KeyHandler.GetField("user_store", Static).SetValue(null, Path.Combine(store, "user"));
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Clean();
+        }
+
+        private static void Clean()
+        {
+            SyncRegistry();
+            foreach (string folder in new[] { ProgramData, Root })
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            }
+        }
+    }
+}
