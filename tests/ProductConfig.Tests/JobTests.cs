@@ -1,16 +1,22 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using IXVEVO.SupportFramework.Service.Scheduler;
+using Microsoft.Win32;
 using Xunit;
 
 namespace ProductConfig.Tests
 {
     /// <summary>
-    /// One run of the program a job: keys and files set up, Program.Main run with /noreport, what it left read back.
+    /// One test a job of the run: keys and files set up, Program.Main run with /noreport, what it left read back.
     /// </summary>
     public class JobTests
     {
+        private const string Modules = "/MellaDor/IXVEVO Support Solutions/Modules/";
+
         [Fact]
-        public void Job01_DebugLogOfTheRunWhenDebugIsSet()
+        public void Job01_DebugLogOfTheRun()
         {
             using (var machine = new TestMachine())
             {
@@ -18,7 +24,82 @@ namespace ProductConfig.Tests
 
                 string log = File.ReadAllText(TestMachine.LogFile);
                 Assert.Contains("============Begin ProductConfig", log);
+                Assert.Contains("begin ApplyRegistryChanges", log);
                 Assert.Contains("=================== End Session ===================", log);
+            }
+        }
+
+        [Fact]
+        public void Job02_TasksFindsAndDeletesTheProductConfiguratorTask()
+        {
+            using (var machine = new TestMachine())
+            {
+                var tasks = new Tasks();
+                machine.Call(() =>
+                {
+                    var scheduler = new TaskSchedulerClass();
+                    ITaskDefinition definition = scheduler.NewTask(0);
+                    var action = (IExecAction)definition.Actions.Create(TaskActionType.Execute);
+                    action.Path = @"C:\Old\ProductConfig.exe";
+                    scheduler.GetFolder(@"\").CreateFolder(@"\MellaDor\IXVEVO Support Assistant", null)
+                        .RegisterTaskDefinition("Product Configurator", definition, (int)TaskCreation.CreateOrUpdate, null, null, TaskLogonType.Group, "");
+                });
+
+                bool found = false;
+                machine.Call(() => found = tasks.DoesHPSATaskExist("Product Configurator"));
+                Assert.True(found);
+                Assert.Equal(@"C:\Old\ProductConfig.exe", tasks.ExePath);
+
+                machine.Call(() => tasks.DeleteTask("Product Configurator"));
+                machine.Call(() => found = tasks.DoesHPSATaskExist("Product Configurator"));
+                Assert.False(found);
+            }
+        }
+
+        [Fact]
+        public void Job03_ClearsTheDeviceFlagsOfTheLastRun()
+        {
+            using (var machine = new TestMachine())
+            {
+                RegistryKey printer = machine.Printer("p1");
+                foreach (string flag in new[] { "Masl", "ink_K", "LEDMCompliant", "WarrantyNoCarepaq", "CarepackExists", "AfterEOS" })
+                    printer.SetValue(flag, "True");
+                RegistryKey remote = machine.Hkcu(TestMachine.RemoteDevicesKey + "\\r1");
+                remote.SetValue("ProductType", "1");
+                remote.SetValue("pCount", "12");
+                remote.SetValue("BeforeEOS", "True");
+
+                machine.Run();
+
+                foreach (string flag in new[] { "Masl", "ink_K", "LEDMCompliant", "WarrantyNoCarepaq", "CarepackExists", "AfterEOS" })
+                    Assert.Null(TestMachine.Value(TestMachine.DevicesKey + "\\p1", flag));
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(TestMachine.RemoteDevicesKey + "\\r1"))
+                {
+                    Assert.Null(key.GetValue("pCount"));
+                    Assert.Null(key.GetValue("BeforeEOS"));
+                }
+            }
+        }
+
+        [Fact]
+        public void Job04_PicksTheDevicesThatNeedHPWSDAndStoresThePCSerial()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Warranty("", TestMachine.Day(-300), null).SetValue("Optin", "1");
+                machine.Printer("nowed", wsd: TestMachine.Day(-30));
+                machine.Printer("withwed", wsd: TestMachine.Day(-30), wed: TestMachine.Day(300));
+                machine.Printer("nonick", nickName: null);
+                machine.Printer("severe").SetValue("IsRemoved", "FALSE");
+                machine.Warranty("severe", null, null).SetValue("MsgCodes", "100,401");
+                var operation = new WarrantyOperation();
+
+                machine.Call(() => operation.QueryDevicesAndCallHPWSD());
+
+                Assert.Equal("5CG2481K7Q", TestMachine.Value(TestMachine.DevicesKey, "SerialNumber"));
+                Assert.Equal(new[] { "5CG2481K7Q", "nowed" }, operation.ValidUserDevices.Select(device => device.SerialNumber));
+                Assert.True(operation.ValidUserDevices[0].IsPrimaryPC);
+                Assert.Equal("4L0W6EA", operation.ValidUserDevices[0].ProductNumber);
             }
         }
 
@@ -35,6 +116,168 @@ namespace ProductConfig.Tests
                 Assert.Equal(uuid.ToUpperInvariant(), uuid);
                 Assert.True(Guid.TryParse(uuid, out _));
             }
+        }
+
+        [Fact]
+        public void Job06_EOSDateOfEachDeviceFromItsWarrantyStart()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Printer("cons", productLine: "2B", wsd: "20200115");
+                machine.Printer("com", productLine: "AB", wsd: "20200115");
+
+                machine.Run();
+
+                Assert.Equal(new DateTime(2024, 1, 15), EOSDate(TestMachine.DevicesKey + "\\cons"));
+                Assert.Equal(new DateTime(2026, 1, 15), EOSDate(TestMachine.DevicesKey + "\\com"));
+            }
+        }
+
+        [Fact]
+        public void Job06_EOSDateOfTheHostPC()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Hklm(TestMachine.HpsaKey).SetValue("ProductAudience", "com");
+                machine.Warranty("", "20200301", null);
+
+                machine.Run();
+
+                Assert.Equal(new DateTime(2026, 3, 1), EOSDate(TestMachine.DevicesKey));
+            }
+        }
+
+        [Fact]
+        public void Job10_MaslAndLEDMCompliantFromTheLedmData()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Printer("p1").SetValue("Location", "127.0.0.1");
+                machine.Printer("p2").SetValue("Location", "127.0.0.1");
+                TestMachine.VersionedFile(machine.ProgramFiles + Modules + "HP.SSF.Controllers.IdfClient.dll");
+                TestMachine.Ledm("p1", "ConsumableConfigDyn", "ccdyn", TestMachine.Consumable("ink", "K", "60", "OK", "true"));
+                TestMachine.Ledm("p2", "ConsumableConfigDyn", "ccdyn", TestMachine.Consumable("ink", "K", "60", "OK", "false") + TestMachine.Consumable("toner", "C", "60", "OK", "true"));
+
+                machine.Run();
+
+                Assert.Equal("1", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "Masl"));
+                Assert.Equal("0", TestMachine.Value(TestMachine.DevicesKey + "\\p2", "Masl"));
+                Assert.Equal("True", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "LEDMCompliant"));
+            }
+        }
+
+        [Fact]
+        public void Job12_WarrantyKeysOfEachDevice()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Printer("p1", wsd: TestMachine.Day(-100), wed: TestMachine.Day(265));
+
+                machine.Run();
+
+                string key = TestMachine.DevicesKey + "\\p1";
+                Assert.Equal("True", TestMachine.Value(key, "WarrantyNoCarepaq"));
+                Assert.Equal("False", TestMachine.Value(key, "CarepackExists"));
+                Assert.Equal("True", TestMachine.Value(key, "DeviceUnderWarranty"));
+                Assert.Equal("True", TestMachine.Value(key, "DeviceAfter90days"));
+                Assert.Equal("cons", TestMachine.Value(key, "ProductAudience"));
+            }
+        }
+
+        [Fact]
+        public void Job13_InkAndTonerLevelsAndTheirHistory()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Printer("p1");
+                TestMachine.Ledm("p1", "ConsumableConfigDyn", "ccdyn",
+                    TestMachine.Consumable("ink", "K", "60", "OK", productNumber: "3YM62A") + TestMachine.Consumable("toner", "CMY", "15", "Low"));
+
+                machine.Run();
+
+                Assert.Equal("OK:60:3YM62A", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "ink_K"));
+                Assert.Equal("Low:15", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "toner_CMY"));
+                string history = File.ReadAllText(TestMachine.DevicesFolder + "p1/UsageHistory.json");
+                Assert.Contains("\"PrinterSerial\":\"p1\"", history);
+                Assert.Contains("\"C\":[{\"N\":\"K\",\"L\":\"60\",\"S\":\"OK\",\"M\":\"3YM62A\"},{\"N\":\"CMY\",\"L\":\"15\",\"S\":\"Low\",\"M\":\"\"}]", history);
+            }
+        }
+
+        [Fact]
+        public void Job14_PageCountEventCodesAndTheirHistory()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Printer("p1");
+                TestMachine.File(TestMachine.DevicesFolder + "p1/UsageHistory.json",
+                    "{\"UsageHistory\":{\"PrinterSerial\":\"p1\",\"PaperCounts\":[{\"D\":\"1/1/2020\",\"C\":\"100\"}],\"EventCodes\":[{\"D\":\"1/1/2020\",\"C\":\"old(90)\"}]}}");
+                TestMachine.Ledm("p1", "ProductUsageDyn", "pudyn", "<pudyn:PrinterSubunit><dd:TotalImpressions>1834</dd:TotalImpressions></pudyn:PrinterSubunit>");
+                TestMachine.Ledm("p1", "ProductLogsDyn", "pldyn", "<pldyn:EventLog>" +
+                    "<pldyn:Event><dd:EventCode>CC010</dd:EventCode><dd:TotalImpressions>1830</dd:TotalImpressions></pldyn:Event>" +
+                    "<pldyn:Event><dd:EventCode>A1120</dd:EventCode><dd:TotalImpressions>1702</dd:TotalImpressions></pldyn:Event></pldyn:EventLog>");
+
+                machine.Run();
+
+                Assert.Equal("1834", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "pCount"));
+                Assert.Equal("cc010,a1120", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "EventCodes"));
+                string today = DateTime.Today.ToString("d", new CultureInfo("en-US"));
+                string history = File.ReadAllText(TestMachine.DevicesFolder + "p1/UsageHistory.json");
+                Assert.Contains("{\"D\":\"1/1/2020\",\"C\":\"100\"},{\"D\":\"" + today + "\",\"C\":\"1834\"}", history);
+                Assert.Contains("{\"D\":\"" + today + "\",\"C\":\"cc010(1830),a1120(1702)\"}", history);
+            }
+        }
+
+        [Fact]
+        public void Job15_ConnectivityOfNetworkAndUsbPrinters()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Printer("net").SetValue("Location", "127.0.0.1");
+                machine.Printer("usb").SetValue("Location", "USB001");
+
+                machine.Run();
+
+                Assert.Equal("{\"Status\":\"0\"^\"ConnectionType\":\"Network\"^\"LocalIP\":\"127.0.0.1\"^\"PortAddress\":null}",
+                    TestMachine.Value(TestMachine.DevicesKey + "\\net", "Connectivity"));
+                Assert.Equal("{\"Status\":\"0\"^\"ConnectionType\":\"Local\"^\"LocalIP\":null^\"PortAddress\":\"USB001\"}",
+                    TestMachine.Value(TestMachine.DevicesKey + "\\usb", "Connectivity"));
+            }
+        }
+
+        [Fact]
+        public void Job20_ShowHPRecoveryIE11AndHigherShowCtsSC()
+        {
+            using (var machine = new TestMachine())
+            {
+                TestMachine.File(machine.ProgramFiles + "/MellaDor/Recovery/RecoveryMgr.exe", "");
+                machine.Hklm(@"SOFTWARE\Microsoft\Internet Explorer").SetValue("svcVersion", "11.0.9600.0");
+
+                machine.Run();
+
+                Assert.Equal("True", TestMachine.Value(TestMachine.TargetingKey, "ShowHPRecovery"));
+                Assert.Equal("True", TestMachine.Value(TestMachine.TargetingKey, "IE11AndHigher"));
+                Assert.Equal("True", TestMachine.Value(TestMachine.TargetingKey, "ShowCtsSC"));
+            }
+        }
+
+        [Fact]
+        public void Job22_DynamicKeyOfTheHostPC()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Hklm(TestMachine.DevicesKey).SetValue("ResellerCarepack", "True");
+
+                machine.Run();
+
+                string dynamic = TestMachine.Value(TestMachine.DevicesKey, "Dynamic");
+                Assert.Contains(",ResellerCarepack=True,", dynamic);
+                Assert.Contains(",Windows=10,", dynamic);
+            }
+        }
+
+        internal static DateTime EOSDate(string key)
+        {
+            return Convert.ToDateTime(TestMachine.Value(key, "EOSDate"));
         }
     }
 }

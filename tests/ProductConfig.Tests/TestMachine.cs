@@ -24,10 +24,11 @@ namespace ProductConfig.Tests
         internal const string ProgramData = "/usr/share/MellaDor";
         internal const string DevicesFolder = ProgramData + "/IXVEVO Support Framework/Devices/";
         internal const string LogFile = ProgramData + "/IXVEVO Support Framework/Debug/ProductConfig.log";
+        internal const string StartMenu = "/usr/share/Microsoft";
 
         private static readonly Type KeyHandler = typeof(Registry).Assembly.GetType("Microsoft.Win32.KeyHandler");
         private static int count;
-        private static readonly string Root = Path.Combine(Path.GetTempPath(), "productconfig-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+        internal static readonly string Root = Path.Combine(Path.GetTempPath(), "productconfig-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
 
         /// <summary>
         /// An IXVEVO (MellaDor) notebook running Windows 10 with HPSF.exe started by the user; {0} takes more
@@ -108,9 +109,37 @@ namespace ProductConfig.Tests
             return warranty;
         }
 
-        internal static string Day(int daysFromToday)
+        /// <summary>A date from today in the warranty keys' form (yyyyMMdd).</summary>
+        internal static string Day(int days, int years = 0)
         {
-            return DateTime.Today.AddDays(daysFromToday).ToString("yyyyMMdd");
+            return DateTime.Today.AddYears(years).AddDays(days).ToString("yyyyMMdd");
+        }
+
+        /// <summary>The LEDM file of a printer (ConsumableConfigDyn, ProductUsageDyn or ProductLogsDyn), with its namespaces.</summary>
+        internal static string Ledm(string serial, string name, string prefix, string body)
+        {
+            return File(DevicesFolder + serial + "/" + name + ".xml",
+                "<" + prefix + ":" + name + " xmlns:" + prefix + "='urn:" + prefix + "' xmlns:dd='urn:dd'>" + body + "</" + prefix + ":" + name + ">");
+        }
+
+        /// <summary>A ccdyn:ConsumableInfo of ConsumableConfigDyn.xml.</summary>
+        internal static string Consumable(string type, string label, string level, string state, string subscription = null, string productNumber = null)
+        {
+            return "<ccdyn:ConsumableInfo><dd:ConsumableTypeEnum>" + type + "</dd:ConsumableTypeEnum>" +
+                "<dd:ConsumableLabelCode>" + label + "</dd:ConsumableLabelCode>" +
+                "<dd:ConsumablePercentageLevelRemaining>" + level + "</dd:ConsumablePercentageLevelRemaining>" +
+                (productNumber == null ? "" : "<dd:ProductNumber>" + productNumber + "</dd:ProductNumber>") +
+                "<dd:ConsumableLifeState><dd:ConsumableState>" + state + "</dd:ConsumableState>" +
+                (subscription == null ? "" : "<dd:IsSubscription>" + subscription + "</dd:IsSubscription>") +
+                "</dd:ConsumableLifeState></ccdyn:ConsumableInfo>";
+        }
+
+        /// <summary>A program file of version 8.3.6.0 (this assembly) at the path.</summary>
+        internal static string VersionedFile(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            System.IO.File.Copy(typeof(TestMachine).Assembly.Location, path, true);
+            return path;
         }
 
         /// <summary>Writes a file of the machine, making its folder.</summary>
@@ -131,8 +160,14 @@ namespace ProductConfig.Tests
         internal void Run(params string[] args)
         {
             MethodInfo main = typeof(ConstantPaths).Assembly.EntryPoint;
+            Call(() => main.Invoke(null, new object[] { args.Length == 0 ? new[] { "/noreport" } : args }));
+        }
+
+        /// <summary>Runs a part of the program on this machine's registry.</summary>
+        internal void Call(Action job)
+        {
             SyncRegistry();
-            main.Invoke(null, new object[] { args.Length == 0 ? new[] { "/noreport" } : args });
+            job();
             SyncRegistry();
         }
 
@@ -176,7 +211,9 @@ namespace ProductConfig.Tests
         private static void Clean()
         {
             SyncRegistry();
-            foreach (string folder in new[] { ProgramData, Root })
+            foreach (string variable in new[] { "STUB_WSC_HEALTH", "STUB_MCAFEE_SUMMARY", "STUB_MCAFEE_STATUS" })
+                Environment.SetEnvironmentVariable(variable, null);
+            foreach (string folder in new[] { ProgramData, StartMenu, Root })
             {
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
