@@ -275,6 +275,187 @@ namespace ProductConfig.Tests
             }
         }
 
+        [Fact]
+        public void Job11_LocalUserGuideAndLoJackExists()
+        {
+            using (var machine = new TestMachine())
+            {
+                TestMachine.File(machine.ProgramFiles + "/MellaDor/Documentation/HpDocViewer.exe", "");
+                string rpcnet = TestMachine.File(TestMachine.Root + "/rpcnet.sys", "");
+                machine.Hklm(@"SYSTEM\CurrentControlSet\Services\rpcnet").SetValue("ImagePath", rpcnet);
+
+                machine.Run();
+
+                Assert.Equal("true", TestMachine.Value(TestMachine.DevicesKey, "localUserGuide"));
+                Assert.Equal("True", TestMachine.Value(TestMachine.DevicesKey, "LoJackExists"));
+            }
+        }
+
+        [Fact]
+        public void Job16_TargetingKeysOfTheHostPC()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Wmi(string.Format(TestMachine.NotebookWmi, "", "N5Y05UA#ABA"));
+                machine.Hkcu(@"Control Panel\International\Geo").SetValue("Name", "US");
+                machine.Hklm(TestMachine.HpsaKey).SetValue("ProductLine", "NOTEBOOK-NA-8J");
+                machine.Hklm(TestMachine.HpsaKey + @"\HPHC").SetValue("Lang", "en-US");
+                machine.Hklm(@"SOFTWARE\StarSoftComm\CooCare3");
+                TestMachine.VersionedFile(machine.ProgramFiles + Modules + "PSDR/PrintScanDoctor.dll");
+                machine.Warranty("", TestMachine.Day(-100), TestMachine.Day(265));
+
+                machine.Run();
+
+                Assert.Equal("N5Y05UA#ABA", TestMachine.Value(TestMachine.HpsaKey, "ProductID"));
+                Assert.Equal("880D", TestMachine.Value(TestMachine.HpsaKey, "SysID"));
+                Assert.Equal("com", TestMachine.Value(TestMachine.HpsaKey, "ProductAudience"));
+                Assert.Equal("com", TestMachine.Value(TestMachine.DevicesKey, "ProductAudience"));
+                foreach (string key in new[] { TestMachine.TargetingKey, TestMachine.DevicesKey })
+                {
+                    Assert.Equal("10", TestMachine.Value(key, "Windows"));
+                    Assert.Equal("True", TestMachine.Value(key, "WarrantyNoCarepaq"));
+                    Assert.Equal("True", TestMachine.Value(key, "DeviceUnderWarranty"));
+                    Assert.Equal("True", TestMachine.Value(key, "HPSureHeal"));
+                    Assert.Equal("True", TestMachine.Value(key, "ShowEService"));
+                }
+                Assert.Equal("False", TestMachine.Value(TestMachine.DevicesKey, "CarepackExists"));
+                Assert.Equal("True", TestMachine.Value(TestMachine.TargetingKey, "PSDRPresent"));
+            }
+        }
+
+        [Fact]
+        public void Job17_NoAVFromObjectState()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Hklm(TestMachine.HpsaKey + @"\HPSF\ObjectState").SetValue("McAfeeNoAV_A", "1");
+
+                machine.Run();
+
+                Assert.Equal("True", TestMachine.Value(TestMachine.DevicesKey, "NoAV"));
+                Assert.Equal("False", TestMachine.Value(TestMachine.DevicesKey, "McAfee"));
+            }
+        }
+
+        [Theory]
+        [InlineData("0", "0", "245", "True", 245)]
+        [InlineData("1", "10", "0", "False", -10)]
+        public void Job17_McAfeeKeysOfAnActiveAndAnExpiredSubscription(string expired, string daysSinceExpiry, string daysLeft, string active, int subscriptionDays)
+        {
+            using (var machine = new TestMachine())
+            {
+                McAfee("<s><productdetails product-type='AV' product-name='McAfee LiveSafe' product-status='0'/></s>",
+                    "<s><mcafeeSubscriptionstatus><expirydetails expired='" + expired + "' trial='0' days-since-expiry='" + daysSinceExpiry + "' days-left='" + daysLeft + "'/></mcafeeSubscriptionstatus></s>");
+
+                machine.Run();
+
+                Assert.Equal(active, TestMachine.Value(TestMachine.DevicesKey, "McAfee"));
+                Assert.Equal(TestMachine.Day(subscriptionDays), TestMachine.Value(TestMachine.DevicesKey, "McAfeeSub"));
+            }
+        }
+
+        [Fact]
+        public void Job18_FusionCapsWhenTheThreeServicesRun()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Wmi(string.Format(TestMachine.NotebookWmi, Services("Running", "Running", "Running"), "4L0W6EA#ABA"));
+                machine.Hklm(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion").SetValue("ReleaseId", "2009");
+
+                machine.Run();
+
+                Assert.Equal("True", TestMachine.Value(TestMachine.DevicesKey, "FusionCaps"));
+            }
+        }
+
+        [Fact]
+        public void Job19_DiskStatusAndDiskSpace()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Wmi(string.Format(TestMachine.NotebookWmi, Disk(0, "OK", "Fixed hard disk media", 1000, 250) +
+                    Disk(1, "Removable", "Removable Media", 100, 50) + Disk(2, "Pred Fail", "Fixed hard disk media", 1000, 900), "4L0W6EA#ABA"));
+
+                machine.Run();
+
+                Assert.Equal("OK", TestMachine.Value(TestMachine.DevicesKey, "Disk1"));
+                Assert.Equal("Removable", TestMachine.Value(TestMachine.DevicesKey, "Disk2"));
+                Assert.Equal("75", TestMachine.Value(TestMachine.DevicesKey, "Disk1Space"));
+                Assert.Equal("10", TestMachine.Value(TestMachine.DevicesKey, "Disk2Space"));
+            }
+        }
+
+        [Fact]
+        public void Job19_SecurityStatusFromTheSecurityCenter()
+        {
+            using (var machine = new TestMachine())
+            {
+                Environment.SetEnvironmentVariable("STUB_WSC_HEALTH", TestMachine.File(TestMachine.Root + "/wsc.txt",
+                    "FIREWALL=0\nAUTOUPDATE_SETTINGS=2\nANTIVIRUS=0\nANTISPYWARE=3\nINTERNET_SETTINGS=0\nUSER_ACCOUNT_CONTROL=1\nSERVICE=0\n"));
+
+                machine.Run();
+
+                // firewall, antivirus, antispyware, internet settings, service (green on Windows 10), updates, UAC
+                Assert.Equal("0,0,1,0,2,2,1", TestMachine.Value(TestMachine.DevicesKey, "SecurityStatus"));
+            }
+        }
+
+        [Fact]
+        public void Job20_LaunchHpHwDiagForTheWindowsDiagnosticsFrom1630()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Hklm(TestMachine.HpsaKey + @"\Resources");
+                Shortcut(TestMachine.StartMenu + "/Windows/Start Menu/Programs/IXVEVO Help and Support/IXVEVO PC Hardware Diagnostics Windows.lnk",
+                    TestMachine.VersionedFile(TestMachine.Root + "/diags/HPPCHardwareDiagnosticsWindows.exe"));
+
+                machine.Run();
+
+                Assert.Equal("True", TestMachine.Value(TestMachine.HpsaKey + @"\Resources\LaunchHpHwDiag", "StateDataSupport"));
+                Assert.Equal("1.0.0.0", TestMachine.Value(TestMachine.HpsaKey + @"\Resources\LaunchHpHwDiag", "StateDataSupportVersion"));
+            }
+        }
+
+        internal static void McAfee(string summary, string status)
+        {
+            Environment.SetEnvironmentVariable("STUB_MCAFEE_SUMMARY", TestMachine.File(TestMachine.Root + "/mcafee-summary.xml", summary));
+            Environment.SetEnvironmentVariable("STUB_MCAFEE_STATUS", TestMachine.File(TestMachine.Root + "/mcafee-status.xml", status));
+        }
+
+        internal static string Services(string appHelper, string network, string sysInfo)
+        {
+            return "<instance class='Win32_Service'><property name='Name'>HPAppHelperCap</property><property name='State'>" + appHelper + "</property></instance>" +
+                "<instance class='Win32_Service'><property name='Name'>HPNetworkCap</property><property name='State'>" + network + "</property></instance>" +
+                "<instance class='Win32_Service'><property name='Name'>HPSysInfoCap</property><property name='State'>" + sysInfo + "</property></instance>";
+        }
+
+        /// <summary>A Win32_DiskDrive with one partition and one logical disk of that size and free space.</summary>
+        private static string Disk(int index, string status, string mediaType, long size, long free)
+        {
+            return "<instance class='Win32_DiskDrive' id='disk" + index + "' related='part" + index + "'>" +
+                "<property name='Index' type='uint32'>" + index + "</property><property name='Status'>" + status + "</property>" +
+                "<property name='MediaType'>" + mediaType + "</property></instance>" +
+                "<instance class='Win32_DiskPartition' id='part" + index + "' related='ld" + index + "'/>" +
+                "<instance class='Win32_LogicalDisk' id='ld" + index + "'><property name='Size' type='uint64'>" + size + "</property>" +
+                "<property name='FreeSpace' type='uint64'>" + free + "</property></instance>";
+        }
+
+        /// <summary>A Windows shortcut (.lnk) with a local target path, as Common.GetShortcutTarget reads it.</summary>
+        private static void Shortcut(string path, string target)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var writer = new BinaryWriter(File.Create(path)))
+            {
+                writer.Write(new byte[0x18]);                      // header; no item ID list in the flags at 0x14
+                writer.Write((uint)(0x18 + target.Length + 2));    // file location info: its length
+                writer.Write(new byte[0x0c]);
+                writer.Write((uint)0x18);                          // offset of the base path in it
+                writer.Write(new byte[0x18 - 0x14]);
+                writer.Write(System.Text.Encoding.ASCII.GetBytes(target));
+                writer.Write((ushort)0);
+            }
+        }
+
         internal static DateTime EOSDate(string key)
         {
             return Convert.ToDateTime(TestMachine.Value(key, "EOSDate"));
