@@ -5,17 +5,8 @@ namespace System.Management
 {
     public class ManagementException : SystemException
     {
-        public ManagementException()
-        {
-        }
-
         public ManagementException(string message)
             : base(message)
-        {
-        }
-
-        public ManagementException(string message, Exception innerException)
-            : base(message, innerException)
         {
         }
     }
