@@ -300,6 +300,26 @@ namespace ProductConfig.Tests
         }
 
         [Fact]
+        public void BatteryCheckResultsOneDictionaryPerBattery()
+        {
+            using (new TestMachine())
+            {
+                string path = TestMachine.File(TestMachine.Root + "/BCROut.xml", "<BatteryCheck>" +
+                    "<Battery instance='0'><ResultCode>00h</ResultCode><FailureID>OK</FailureID><SerialNumber>41CD</SerialNumber></Battery>" +
+                    "<Battery instance='1'><ResultCode>40h</ResultCode><FailureID>7HQJ5V</FailureID><SerialNumber>92AB</SerialNumber></Battery></BatteryCheck>");
+
+                var batteries = EventRecords.GetBCROutAttributes(path);
+
+                Assert.Equal(2, batteries.Count);
+                Assert.Equal("1", batteries[1]["instance"]);
+                Assert.Equal("40h", batteries[1]["ResultCode"]);
+                Assert.Equal("7HQJ5V", batteries[1]["FailureID"]);
+                Assert.Equal("41CD", batteries[0]["SerialNumber"]);
+                Assert.Empty(EventRecords.GetBCROutAttributes(TestMachine.Root + "/missing.xml"));
+            }
+        }
+
+        [Fact]
         public void SecurityStatusWithoutTheSecurityCenter()
         {
             using (var machine = new TestMachine())
