@@ -72,7 +72,7 @@ namespace ProductConfig.Tests
                 machine.Run();
 
                 foreach (string flag in new[] { "Masl", "ink_K", "LEDMCompliant", "WarrantyNoCarepaq", "CarepackExists", "AfterEOS" })
-                    Assert.Null(TestMachine.Value(TestMachine.DevicesKey + "\\p1", flag));
+                    Assert.Null(TestMachine.Device("p1", flag));
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(TestMachine.RemoteDevicesKey + "\\r1"))
                 {
                     Assert.Null(key.GetValue("pCount"));
@@ -160,9 +160,9 @@ namespace ProductConfig.Tests
 
                 machine.Run();
 
-                Assert.Equal("1", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "Masl"));
-                Assert.Equal("0", TestMachine.Value(TestMachine.DevicesKey + "\\p2", "Masl"));
-                Assert.Equal("True", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "LEDMCompliant"));
+                Assert.Equal("1", TestMachine.Device("p1", "Masl"));
+                Assert.Equal("0", TestMachine.Device("p2", "Masl"));
+                Assert.Equal("True", TestMachine.Device("p1", "LEDMCompliant"));
             }
         }
 
@@ -195,8 +195,8 @@ namespace ProductConfig.Tests
 
                 machine.Run();
 
-                Assert.Equal("OK:60:3YM62A", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "ink_K"));
-                Assert.Equal("Low:15", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "toner_CMY"));
+                Assert.Equal("OK:60:3YM62A", TestMachine.Device("p1", "ink_K"));
+                Assert.Equal("Low:15", TestMachine.Device("p1", "toner_CMY"));
                 string history = File.ReadAllText(TestMachine.DevicesFolder + "p1/UsageHistory.json");
                 Assert.Contains("\"PrinterSerial\":\"p1\"", history);
                 Assert.Contains("\"C\":[{\"N\":\"K\",\"L\":\"60\",\"S\":\"OK\",\"M\":\"3YM62A\"},{\"N\":\"CMY\",\"L\":\"15\",\"S\":\"Low\",\"M\":\"\"}]", history);
@@ -218,8 +218,8 @@ namespace ProductConfig.Tests
 
                 machine.Run();
 
-                Assert.Equal("1834", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "pCount"));
-                Assert.Equal("cc010,a1120", TestMachine.Value(TestMachine.DevicesKey + "\\p1", "EventCodes"));
+                Assert.Equal("1834", TestMachine.Device("p1", "pCount"));
+                Assert.Equal("cc010,a1120", TestMachine.Device("p1", "EventCodes"));
                 string today = DateTime.Today.ToString("d", new CultureInfo("en-US"));
                 string history = File.ReadAllText(TestMachine.DevicesFolder + "p1/UsageHistory.json");
                 Assert.Contains("{\"D\":\"1/1/2020\",\"C\":\"100\"},{\"D\":\"" + today + "\",\"C\":\"1834\"}", history);
@@ -238,9 +238,9 @@ namespace ProductConfig.Tests
                 machine.Run();
 
                 Assert.Equal("{\"Status\":\"0\"^\"ConnectionType\":\"Network\"^\"LocalIP\":\"127.0.0.1\"^\"PortAddress\":null}",
-                    TestMachine.Value(TestMachine.DevicesKey + "\\net", "Connectivity"));
+                    TestMachine.Device("net", "Connectivity"));
                 Assert.Equal("{\"Status\":\"0\"^\"ConnectionType\":\"Local\"^\"LocalIP\":null^\"PortAddress\":\"USB001\"}",
-                    TestMachine.Value(TestMachine.DevicesKey + "\\usb", "Connectivity"));
+                    TestMachine.Device("usb", "Connectivity"));
             }
         }
 

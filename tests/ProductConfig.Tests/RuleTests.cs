@@ -12,11 +12,6 @@ namespace ProductConfig.Tests
     /// </summary>
     public class RuleTests
     {
-        private static string Device(string serial, string name)
-        {
-            return TestMachine.Value(TestMachine.DevicesKey + "\\" + serial, name);
-        }
-
         [Fact]
         public void NoDebugLogWithoutTheDebugFlag()
         {
@@ -48,14 +43,14 @@ namespace ProductConfig.Tests
 
                 machine.Run();
 
-                Assert.Equal("True", Device("iw16", "WarrantyNoCarepaq"));
-                Assert.Null(Device("iw15", "WarrantyNoCarepaq"));
-                Assert.Null(Device("carepack", "WarrantyNoCarepaq"));
-                Assert.Equal("True", Device("carepack", "CarepackExists"));
-                Assert.Null(Device("msgcode", "WarrantyNoCarepaq"));
-                Assert.Equal("True", Device("mcc46", "MccOnly"));
-                Assert.Equal("True", Device("mcc46", "CarepackExists"));
-                Assert.Null(Device("mcc45", "MccOnly"));
+                Assert.Equal("True", TestMachine.Device("iw16", "WarrantyNoCarepaq"));
+                Assert.Null(TestMachine.Device("iw15", "WarrantyNoCarepaq"));
+                Assert.Null(TestMachine.Device("carepack", "WarrantyNoCarepaq"));
+                Assert.Equal("True", TestMachine.Device("carepack", "CarepackExists"));
+                Assert.Null(TestMachine.Device("msgcode", "WarrantyNoCarepaq"));
+                Assert.Equal("True", TestMachine.Device("mcc46", "MccOnly"));
+                Assert.Equal("True", TestMachine.Device("mcc46", "CarepackExists"));
+                Assert.Null(TestMachine.Device("mcc45", "MccOnly"));
             }
         }
 
@@ -78,13 +73,13 @@ namespace ProductConfig.Tests
 
                 machine.Run();
 
-                Assert.Equal("True", Device("pw", "ExtendWarrantyPw"));
-                Assert.Null(Device("pwapj", "ExtendWarrantyPw"));
-                Assert.Equal("True", Device("pwapj20", "ExtendWarrantyPw"));
-                Assert.Null(Device("pwyear", "ExtendWarrantyPw"));
-                Assert.Null(Device("pweos", "ExtendWarrantyPw"));
-                Assert.Equal("True", Device("cw", "ExtendWarrantyCw"));
-                Assert.Null(Device("cw30", "ExtendWarrantyCw"));
+                Assert.Equal("True", TestMachine.Device("pw", "ExtendWarrantyPw"));
+                Assert.Null(TestMachine.Device("pwapj", "ExtendWarrantyPw"));
+                Assert.Equal("True", TestMachine.Device("pwapj20", "ExtendWarrantyPw"));
+                Assert.Null(TestMachine.Device("pwyear", "ExtendWarrantyPw"));
+                Assert.Null(TestMachine.Device("pweos", "ExtendWarrantyPw"));
+                Assert.Equal("True", TestMachine.Device("cw", "ExtendWarrantyCw"));
+                Assert.Null(TestMachine.Device("cw30", "ExtendWarrantyCw"));
             }
         }
 
@@ -102,15 +97,15 @@ namespace ProductConfig.Tests
 
                 machine.Run();
 
-                Assert.Equal("True", Device("eol", "AfterEOS"));
-                Assert.Null(Device("eol", "DeviceUnderWarranty"));
-                Assert.Null(Device("eol", "BeforeEOS"));
-                Assert.Equal("True", Device("beforeeos", "BeforeEOS"));
-                Assert.Null(Device("beforeeos", "AfterEOS"));
-                Assert.Equal("True", Device("wsd180", "DeviceUnderWarranty"));
-                Assert.Null(Device("wsd181", "DeviceUnderWarranty"));
-                Assert.Equal("True", Device("after92", "DeviceAfter90days"));
-                Assert.Null(Device("after91", "DeviceAfter90days"));
+                Assert.Equal("True", TestMachine.Device("eol", "AfterEOS"));
+                Assert.Null(TestMachine.Device("eol", "DeviceUnderWarranty"));
+                Assert.Null(TestMachine.Device("eol", "BeforeEOS"));
+                Assert.Equal("True", TestMachine.Device("beforeeos", "BeforeEOS"));
+                Assert.Null(TestMachine.Device("beforeeos", "AfterEOS"));
+                Assert.Equal("True", TestMachine.Device("wsd180", "DeviceUnderWarranty"));
+                Assert.Null(TestMachine.Device("wsd181", "DeviceUnderWarranty"));
+                Assert.Equal("True", TestMachine.Device("after92", "DeviceAfter90days"));
+                Assert.Null(TestMachine.Device("after91", "DeviceAfter90days"));
             }
         }
 
@@ -128,7 +123,7 @@ namespace ProductConfig.Tests
                 foreach (string serial in new[] { "zero", "empty" })
                 {
                     foreach (string key in new[] { "EOSDate", "DeviceUnderWarranty", "WarrantyNoCarepaq", "AfterEOS", "DeviceAfter90days" })
-                        Assert.Null(Device(serial, key));
+                        Assert.Null(TestMachine.Device(serial, key));
                 }
                 Assert.Null(TestMachine.Value(TestMachine.DevicesKey, "EOSDate"));
                 Assert.Null(TestMachine.Value(TestMachine.TargetingKey, "DeviceUnderWarranty"));
@@ -150,9 +145,9 @@ namespace ProductConfig.Tests
 
                 machine.Run();
 
-                Assert.Equal(warrantyNoCarepaq, Device("nb", "WarrantyNoCarepaq"));
+                Assert.Equal(warrantyNoCarepaq, TestMachine.Device("nb", "WarrantyNoCarepaq"));
                 Assert.Equal(warrantyNoCarepaq, TestMachine.Value(TestMachine.TargetingKey, "WarrantyNoCarepaq"));
-                Assert.Equal("True", Device("nb", "DeviceUnderWarranty"));
+                Assert.Equal("True", TestMachine.Device("nb", "DeviceUnderWarranty"));
             }
         }
 
@@ -262,7 +257,7 @@ namespace ProductConfig.Tests
 
                 machine.Run();
 
-                Assert.Equal("OK:60", Device("p1", "ink_K"));
+                Assert.Equal("OK:60", TestMachine.Device("p1", "ink_K"));
                 Assert.DoesNotContain("\"L\":\"60\"", File.ReadAllText(TestMachine.DevicesFolder + "p1/UsageHistory.json"));
             }
         }
@@ -278,7 +273,7 @@ namespace ProductConfig.Tests
 
                 machine.Run();
 
-                Assert.StartsWith("{\"Status\":\"1\"^\"ConnectionType\":\"Network\"", Device("p1", "Connectivity"));
+                Assert.StartsWith("{\"Status\":\"1\"^\"ConnectionType\":\"Network\"", TestMachine.Device("p1", "Connectivity"));
             }
         }
 

@@ -84,6 +84,12 @@ namespace ProductConfig.Tests
             }
         }
 
+        /// <summary>A value of a device's key under HKLM\...\Devices, or null.</summary>
+        internal static string Device(string serial, string name)
+        {
+            return Value(DevicesKey + "\\" + serial, name);
+        }
+
         /// <summary>A printer (ProductType 1) under HKLM\...\Devices, with its warranty key.</summary>
         internal RegistryKey Printer(string serial, string nickName = "Office", string productLine = "2B", string wsd = null, string wed = null)
         {
@@ -156,11 +162,11 @@ namespace ProductConfig.Tests
             Environment.SetEnvironmentVariable("STUB_WMI_MACHINE", File(Path.Combine(Root, "machine.xml"), xml));
         }
 
-        /// <summary>Runs ProductConfig.exe's entry point, by default as the scheduled task does (/noreport).</summary>
-        internal void Run(params string[] args)
+        /// <summary>Runs ProductConfig.exe's entry point as the scheduled task does (/noreport).</summary>
+        internal void Run()
         {
             MethodInfo main = typeof(ConstantPaths).Assembly.EntryPoint;
-            Call(() => main.Invoke(null, new object[] { args.Length == 0 ? new[] { "/noreport" } : args }));
+            Call(() => main.Invoke(null, new object[] { new[] { "/noreport" } }));
         }
 
         /// <summary>Runs a part of the program on this machine's registry.</summary>
