@@ -1,6 +1,6 @@
 // Stand-in for Windows' WMI (System.Management): the machine's WMI instances come from one XML file, named by the
 // environment variable STUB_WMI_MACHINE and read again at each query. It answers WQL of the form
-//   SELECT * | Prop1, Prop2 FROM Class [WHERE Prop = 'text' | "text" | 123]
+//   SELECT * | Prop1, Prop2 FROM Class [WHERE Prop = 'text' | 123]
 // (class and property names case-insensitive, text compared case-insensitively, as WMI does).
 // No variable, no file, or no namespace/class/instance matching: an empty collection.
 // File format:
@@ -29,7 +29,7 @@ namespace System.Management
 
         private static readonly Regex Wql = new Regex(
             @"^\s*select\s+(?<sel>\*|\w+(\s*,\s*\w+)*)\s+from\s+(?<cls>\w+)" +
-            @"(\s+where\s+(?<wp>\w+)\s*=\s*('(?<wv>[^']*)'|""(?<wv>[^""]*)""|(?<wv>[^\s'""]+)))?\s*$",
+            @"(\s+where\s+(?<wp>\w+)\s*=\s*('(?<wv>[^']*)'|(?<wv>[^\s']+)))?\s*$",
             RegexOptions.IgnoreCase);
 
         private static readonly Dictionary<string, Type> CimTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
@@ -122,12 +122,10 @@ namespace System.Management
         private static string Normalize(string scope)
         {
             string s = (scope ?? string.Empty).Replace('/', '\\').Trim();
-            foreach (string prefix in new[] { @"\\localhost\", @"\\.\" })
+            const string prefix = @"\\localhost\";
+            if (s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
-                if (s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                {
-                    s = s.Substring(prefix.Length);
-                }
+                s = s.Substring(prefix.Length);
             }
             return s.Length == 0 ? DefaultNamespace : s;
         }

@@ -3,7 +3,6 @@
 // As in WMI, asking an object for a property it does not have (or that the query did not select) throws
 // ManagementException("Not found"); GetRelated finds the instances linked by the "related" ids, either way round;
 // InvokeMethod fills args from the method's <out> elements in order and returns its "return" value (uint, default 0).
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -108,7 +107,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : ICollection, IEnumerable, IDisposable
+    public class ManagementObjectCollection
     {
         private readonly List<ManagementBaseObject> items;
 
@@ -122,36 +121,12 @@ namespace System.Management
             get { return items.Count; }
         }
 
-        public bool IsSynchronized
-        {
-            get { return false; }
-        }
-
-        public object SyncRoot
-        {
-            get { return this; }
-        }
-
-        public void CopyTo(Array array, int index)
-        {
-            ((ICollection)items).CopyTo(array, index);
-        }
-
         public ManagementObjectEnumerator GetEnumerator()
         {
             return new ManagementObjectEnumerator(items);
         }
 
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
-        public void Dispose()
-        {
-        }
-
-        public class ManagementObjectEnumerator : IEnumerator, IDisposable
+        public class ManagementObjectEnumerator
         {
             private readonly List<ManagementBaseObject> items;
             private int index = -1;
@@ -173,11 +148,6 @@ namespace System.Management
                 }
             }
 
-            object IEnumerator.Current
-            {
-                get { return Current; }
-            }
-
             public bool MoveNext()
             {
                 if (index < items.Count)
@@ -185,15 +155,6 @@ namespace System.Management
                     index++;
                 }
                 return index < items.Count;
-            }
-
-            public void Reset()
-            {
-                index = -1;
-            }
-
-            public void Dispose()
-            {
             }
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for Windows' WMI (System.Management): the query entry points ProductConfig uses. Each Get/GetInstances
 // reads the machine description named by STUB_WMI_MACHINE again (see MachineDescription.cs for the format and the
-// WQL it answers). A scope that names no namespace is root\cimv2; a \\localhost\ or \\.\ prefix is ignored.
+// WQL it answers). A scope that names no namespace is root\cimv2; a \\localhost\ prefix is ignored.
 namespace System.Management
 {
     public class ManagementException : SystemException
@@ -18,7 +18,7 @@ namespace System.Management
             QueryString = query;
         }
 
-        public string QueryString { get; set; }
+        public string QueryString { get; }
     }
 
     public class ManagementObjectSearcher : IDisposable
@@ -59,21 +59,18 @@ namespace System.Management
 
     public class ManagementClass : ManagementObject
     {
-        private readonly string scope;
         private readonly string className;
 
-        /// <summary>path: "Class" or "namespace:Class".</summary>
+        /// <summary>path: a class of root\cimv2.</summary>
         public ManagementClass(string path)
             : base(null, null)
         {
-            int colon = (path ?? string.Empty).LastIndexOf(':');
-            scope = colon < 0 ? null : path.Substring(0, colon);
-            className = colon < 0 ? path : path.Substring(colon + 1);
+            className = path;
         }
 
         public ManagementObjectCollection GetInstances()
         {
-            return MachineDescription.Query(scope, "SELECT * FROM " + className);
+            return MachineDescription.Query(null, "SELECT * FROM " + className);
         }
     }
 }

@@ -11,10 +11,9 @@
  * Names: FIREWALL AUTOUPDATE_SETTINGS ANTIVIRUS ANTISPYWARE INTERNET_SETTINGS
  * USER_ACCOUNT_CONTROL SERVICE.  Health: 0 GOOD, 1 NOTMONITORED, 2 POOR,
  * 3 SNOOZE, 4 UNKNOWN.  Blank lines and lines starting with '#' are skipped.
- * A provider not in the file is NOTMONITORED.  When several providers are
- * asked at once (flags OR'ed), the answer is the worst (highest) of them.
- * No variable, no file, or no known provider flag: an error HRESULT is
- * returned and *health is left as it was.
+ * A provider not in the file is NOTMONITORED.  One provider is asked at a
+ * time.  No variable, no file, or not one known provider flag: an error
+ * HRESULT is returned and *health is left as it was.
  */
 
 #include <stdio.h>
@@ -51,13 +50,14 @@ static char *trim(char *s)
 
 int WscGetSecurityProviderHealth(int provider, int *health)
 {
-    int table[NPROVIDERS];
-    int i, worst;
+    int wanted, value_of_wanted;
     char line[256];
     const char *path;
     FILE *f;
 
-    if (health == NULL || (provider & ((1 << NPROVIDERS) - 1)) == 0)
+    for (wanted = 0; wanted < NPROVIDERS && provider != (1 << wanted); wanted++)
+        ;
+    if (health == NULL || wanted == NPROVIDERS)
         return E_INVALIDARG;
 
     path = getenv("STUB_WSC_HEALTH");
@@ -67,9 +67,7 @@ int WscGetSecurityProviderHealth(int provider, int *health)
     if (f == NULL)
         return E_FAIL;
 
-    for (i = 0; i < NPROVIDERS; i++)
-        table[i] = NOTMONITORED;
-
+    value_of_wanted = NOTMONITORED;
     while (fgets(line, sizeof line, f) != NULL) {
         char *name, *value, *eq;
         name = trim(line);
@@ -83,16 +81,11 @@ int WscGetSecurityProviderHealth(int provider, int *health)
         value = trim(eq + 1);
         if (value[0] < '0' || value[0] > '4' || value[1] != '\0')
             continue;
-        for (i = 0; i < NPROVIDERS; i++)
-            if (strcmp(name, names[i]) == 0)
-                table[i] = value[0] - '0';
+        if (strcmp(name, names[wanted]) == 0)
+            value_of_wanted = value[0] - '0';
     }
     fclose(f);
 
-    worst = -1;
-    for (i = 0; i < NPROVIDERS; i++)
-        if ((provider & (1 << i)) && table[i] > worst)
-            worst = table[i];
-    *health = worst;
+    *health = value_of_wanted;
     return S_OK;
 }

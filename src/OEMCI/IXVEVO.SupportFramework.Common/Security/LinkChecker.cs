@@ -12,6 +12,7 @@ namespace IXVEVO.SupportFramework.Common.Security
     public static class LinkChecker
     {
         private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+        private const int ERROR_MORE_DATA = 234;
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern IntPtr FindFirstFileNameW(string lpFileName, uint dwFlags, ref uint stringLength, StringBuilder linkName);
@@ -31,6 +32,12 @@ namespace IXVEVO.SupportFramework.Common.Security
             uint stringLength = 256;
             var sb = new StringBuilder((int)stringLength);
             IntPtr findHandle = FindFirstFileNameW(filepath, 0, ref stringLength, sb);
+            if (findHandle == INVALID_HANDLE_VALUE && Marshal.GetLastWin32Error() == ERROR_MORE_DATA)
+            {
+                // The name is longer than the buffer: stringLength holds the length it needs.
+                sb.Capacity = (int)stringLength;
+                findHandle = FindFirstFileNameW(filepath, 0, ref stringLength, sb);
+            }
             if (findHandle == INVALID_HANDLE_VALUE)
                 throw new IOException("FindFirstFileNameW failed for " + filepath + ": " + Marshal.GetLastWin32Error());
             try
@@ -43,13 +50,25 @@ namespace IXVEVO.SupportFramework.Common.Security
                     sb.Length = 0;
                     stringLength = (uint)sb.Capacity;
                 }
-                while (FindNextFileNameW(findHandle, ref stringLength, sb));
+                while (FindNextFileNameW(findHandle, ref stringLength, sb) || FindNextLongerName(findHandle, ref stringLength, sb));
             }
             finally
             {
                 FindClose(findHandle);
             }
             return result.ToArray();
+        }
+
+        /// <summary>
+        /// After FindNextFileNameW failed: when the next name did not fit (ERROR_MORE_DATA), grows the buffer to the
+        /// length it needs and asks again.
+        /// </summary>
+        private static bool FindNextLongerName(IntPtr findHandle, ref uint stringLength, StringBuilder sb)
+        {
+            if (Marshal.GetLastWin32Error() != ERROR_MORE_DATA)
+                return false;
+            sb.Capacity = (int)stringLength;
+            return FindNextFileNameW(findHandle, ref stringLength, sb);
         }
     }
 }

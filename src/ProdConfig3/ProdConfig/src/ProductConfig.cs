@@ -2693,7 +2693,7 @@ namespace ProdConfig
 
         private static bool IsExistHDWExe()
         {
-            string hDWPath = Common.ProgramDataPath() + "\\Microsoft\\Windows\\Start Menu\\Programs\\HP Help and Support\\HP PC Hardware Diagnostics Windows.lnk";
+            string hDWPath = Common.ProgramDataPath() + "\\Microsoft\\Windows\\Start Menu\\Programs\\IXVEVO Help and Support\\IXVEVO PC Hardware Diagnostics Windows.lnk";
             return File.Exists(hDWPath);
         }
 
@@ -3187,7 +3187,7 @@ namespace ProdConfig
 
                         // windiags is exist
                         // Run the hardware diagnostics and HPBC silently
-                        string hDWPath = Common.ProgramDataPath() + "\\Microsoft\\Windows\\Start Menu\\Programs\\HP Help and Support\\HP PC Hardware Diagnostics Windows.lnk";
+                        string hDWPath = Common.ProgramDataPath() + "\\Microsoft\\Windows\\Start Menu\\Programs\\IXVEVO Help and Support\\IXVEVO PC Hardware Diagnostics Windows.lnk";
                         string exePath = Common.GetShortcutTarget(hDWPath);
                         Version currentVersion = new Version(Common.GetWindiagVersion(false));
 
