@@ -32,12 +32,8 @@ namespace IXVEVO.SupportFramework.Common.Security
             uint stringLength = 256;
             var sb = new StringBuilder((int)stringLength);
             IntPtr findHandle = FindFirstFileNameW(filepath, 0, ref stringLength, sb);
-            if (findHandle == INVALID_HANDLE_VALUE && Marshal.GetLastWin32Error() == ERROR_MORE_DATA)
-            {
-                // The name is longer than the buffer: stringLength holds the length it needs.
-                sb.Capacity = (int)stringLength;
+            if (findHandle == INVALID_HANDLE_VALUE && GrewForLongerName(sb, stringLength))
                 findHandle = FindFirstFileNameW(filepath, 0, ref stringLength, sb);
-            }
             if (findHandle == INVALID_HANDLE_VALUE)
                 throw new IOException("FindFirstFileNameW failed for " + filepath + ": " + Marshal.GetLastWin32Error());
             try
@@ -50,7 +46,8 @@ namespace IXVEVO.SupportFramework.Common.Security
                     sb.Length = 0;
                     stringLength = (uint)sb.Capacity;
                 }
-                while (FindNextFileNameW(findHandle, ref stringLength, sb) || FindNextLongerName(findHandle, ref stringLength, sb));
+                while (FindNextFileNameW(findHandle, ref stringLength, sb)
+                    || (GrewForLongerName(sb, stringLength) && FindNextFileNameW(findHandle, ref stringLength, sb)));
             }
             finally
             {
@@ -60,15 +57,15 @@ namespace IXVEVO.SupportFramework.Common.Security
         }
 
         /// <summary>
-        /// After FindNextFileNameW failed: when the next name did not fit (ERROR_MORE_DATA), grows the buffer to the
-        /// length it needs and asks again.
+        /// After a failed FindFirstFileNameW or FindNextFileNameW: when the name did not fit (ERROR_MORE_DATA), grows
+        /// the buffer to the length the call returned, so that the call can be made again.
         /// </summary>
-        private static bool FindNextLongerName(IntPtr findHandle, ref uint stringLength, StringBuilder sb)
+        private static bool GrewForLongerName(StringBuilder sb, uint stringLength)
         {
             if (Marshal.GetLastWin32Error() != ERROR_MORE_DATA)
                 return false;
             sb.Capacity = (int)stringLength;
-            return FindNextFileNameW(findHandle, ref stringLength, sb);
+            return true;
         }
     }
 }
