@@ -163,7 +163,7 @@ namespace ProductConfig
                     //first check if this is an array
                     if (args.GetType().BaseType.Name == "Array")
                     {
-                        parameters = (object[])args;
+                        parameters = args as object[] ?? new ArrayList((Array)args).ToArray();
                         types = new Type[parameters.Length];
                         for (int i = 0; i < types.Length; i++)
                         {
@@ -178,10 +178,13 @@ namespace ProductConfig
                         parameters = new object[] { args };
                     }
                 }
-                LastParameterSet.Add(Thread.CurrentThread.ManagedThreadId, parameters);
+                lock (LastParameterSet)
+                {
+                    LastParameterSet.Add(Thread.CurrentThread.ManagedThreadId, parameters);
+                }
 
 
-                string key = assemblyName + "_" + className + "_" + memberName + "_" + types.Length;
+                string key = assemblyName + "_" + className + "_" + memberName + "_" + string.Join<Type>(",", types);
                 lock (ClassReferences)
                 {
                     if (ClassReferences.ContainsKey(ClassRefKey))

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using IXVEVO.SupportFramework.Common.Utilities;
 using Microsoft.Win32;
 using Xunit;
 
@@ -22,6 +23,24 @@ namespace ProductConfig.Tests
                 machine.Run();
 
                 Assert.False(File.Exists(TestMachine.LogFile));
+            }
+        }
+
+        [Fact]
+        public void DebugLogInitTakesTheCallersFlagKeyAndFolder()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Hklm(@"SOFTWARE\MellaDor\HPSATest").SetValue("debug", "False");
+                machine.Hklm(@"SOFTWARE\MellaDor\OtherTest").SetValue("debug", "True");
+
+                machine.Call(() =>
+                {
+                    DebugLog.Init(@"SOFTWARE\MellaDor\OtherTest", TestMachine.Root + "/other", "Other");
+                    DebugLog.Flush();
+                });
+
+                Assert.Contains("DebugLog version", File.ReadAllText(TestMachine.Root + "/other/Other.log"));
             }
         }
 

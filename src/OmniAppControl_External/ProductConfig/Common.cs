@@ -69,7 +69,10 @@ namespace ProductConfig
 
                 try
                 {
-                    return Registry.LocalMachine.OpenSubKey(ConstantPaths.HPSA_HKLM).GetValue("Path", path) as string;
+                    using (RegistryKey hpsaKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPSA_HKLM))
+                    {
+                        return hpsaKey.GetValue("Path", path) as string;
+                    }
                 }
                 catch
                 {
@@ -114,13 +117,16 @@ namespace ProductConfig
 
                 try
                 {
-                    var result = Registry.LocalMachine.CreateSubKey(ConstantPaths.HPHC_HKLM).GetValue("Lang", "").ToString();
-                    var reg = new Regex("[a-zA-Z0-9]{2}-[a-zA-Z0-9]{2}");
-                    if (result.Length != 5 || !reg.IsMatch(result))
+                    using (RegistryKey hphcKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPHC_HKLM))
                     {
-                        result = UILanguageFromThread;
+                        var result = hphcKey.GetValue("Lang", "").ToString();
+                        var reg = new Regex("[a-zA-Z0-9]{2}-[a-zA-Z0-9]{2}");
+                        if (result.Length != 5 || !reg.IsMatch(result))
+                        {
+                            result = UILanguageFromThread;
+                        }
+                        return result;
                     }
-                    return result;
                 }
                 catch
                 {
@@ -135,10 +141,13 @@ namespace ProductConfig
             {
                 try
                 {
-                    var result = (string)Registry.LocalMachine.OpenSubKey(ConstantPaths.HPHC_HKLM).GetValue("test_lang", "False");
-                    var reg = new Regex("[a-zA-Z0-9]{2}-[a-zA-Z0-9]{2}");
-                    if (result.Length != 5 || !reg.IsMatch(result)) return "False";
-                    return result;
+                    using (RegistryKey hphcKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPHC_HKLM))
+                    {
+                        var result = (string)hphcKey.GetValue("test_lang", "False");
+                        var reg = new Regex("[a-zA-Z0-9]{2}-[a-zA-Z0-9]{2}");
+                        if (result.Length != 5 || !reg.IsMatch(result)) return "False";
+                        return result;
+                    }
                 }
                 catch
                 {
@@ -348,24 +357,26 @@ namespace ProductConfig
 
             try
             {
-                RegistryKey hpsaKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPSA_HKLM);
-                if (hpsaKey != null)
+                using (RegistryKey hpsaKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPSA_HKLM))
                 {
-                    var productLine = (string)hpsaKey.GetValue("ProductLine", "");
-                    if (!String.IsNullOrEmpty(productLine))
+                    if (hpsaKey != null)
                     {
-                        if (productLine.Length >= 11)
+                        var productLine = (string)hpsaKey.GetValue("ProductLine", "");
+                        if (!String.IsNullOrEmpty(productLine))
                         {
-                            return productLine.Substring(productLine.Length - 2, 2);
+                            if (productLine.Length >= 11)
+                            {
+                                return productLine.Substring(productLine.Length - 2, 2);
+                            }
+                            else
+                                return "^4"; // Invalid productLine exception
                         }
                         else
-                            return "^4"; // Invalid productLine exception
+                            return "^3";//productline is empty
                     }
                     else
-                        return "^3";//productline is empty
+                        return "^2";// hpsakey null exception
                 }
-                else
-                    return "^2";// hpsakey null exception
             }
             catch (Exception e)
             {
@@ -424,7 +435,7 @@ namespace ProductConfig
 
             try
             {
-                using (RegistryKey deviceKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Devices_HKLM, true))
+                using (RegistryKey deviceKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.Devices_HKLM))
                 {
                     if (deviceKey != null)
                     {
@@ -476,13 +487,15 @@ namespace ProductConfig
             {
                 try
                 {
-                    RegistryKey hpsaKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPSA_HKLM);
-                    string hpsaVersion = (string)hpsaKey.GetValue("Version", "0.0");
-                    int majorVersion = Convert.ToInt32(hpsaVersion.Substring(0, 1));
-                    if (majorVersion >= 8)
-                        return true;
-                    else
-                        return false;
+                    using (RegistryKey hpsaKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPSA_HKLM))
+                    {
+                        string hpsaVersion = (string)hpsaKey.GetValue("Version", "0.0");
+                        int majorVersion = Convert.ToInt32(hpsaVersion.Split('.')[0]);
+                        if (majorVersion >= 8)
+                            return true;
+                        else
+                            return false;
+                    }
 
                 }
                 catch
@@ -509,7 +522,7 @@ namespace ProductConfig
                     if (uwpbuild >= new Version("8.3.6.0") && hpsaVersion >= new Version("8.7.0.0") && minbuild >= new Version("8.0.8465.0"))
                     {
                         string desktopwinDiagPath = @"Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages";
-                        RegistryKey storeSubKey = Registry.ClassesRoot.OpenSubKey(desktopwinDiagPath, true);
+                        RegistryKey storeSubKey = Registry.ClassesRoot.OpenSubKey(desktopwinDiagPath);
                         if (storeSubKey != null)
                         {
                             string[] subKeyNames = storeSubKey.GetSubKeyNames();
@@ -677,10 +690,12 @@ namespace ProductConfig
                 if (string.IsNullOrEmpty(strProductName))
                 {
                     string productName = "select * from MS_SystemInformation";
-                    ManagementObjectSearcher productSearcher = new ManagementObjectSearcher(@"root\wmi", productName);
-                    foreach (ManagementObject intrinsic_Object_Product in productSearcher.Get())
+                    using (ManagementObjectSearcher productSearcher = new ManagementObjectSearcher(@"root\wmi", productName))
                     {
-                        strProductName = intrinsic_Object_Product["SystemSKU"].ToString();
+                        foreach (ManagementObject intrinsic_Object_Product in productSearcher.Get())
+                        {
+                            strProductName = intrinsic_Object_Product["SystemSKU"].ToString();
+                        }
                     }
                 }
             }
@@ -1045,7 +1060,8 @@ namespace ProductConfig
                             totalFreeSpace += Convert.ToDouble(totalProSpace);
                         }
                     }
-                    freeSpacePercent = (totalSpace - totalFreeSpace) / totalSpace;
+                    if (totalSpace > 0)
+                        freeSpacePercent = (totalSpace - totalFreeSpace) / totalSpace;
                     freeSpacePercent = Math.Round(freeSpacePercent, 3) * 100;
                     diskSpace.Add("Disk" + index.ToString() + @"Space", freeSpacePercent.ToString());
                     index++;

@@ -128,6 +128,11 @@ namespace IXVEVO.SupportAssistant.Engine.Security
             {
                 gHandle = GCHandle.Alloc(handler);
                 int res = WscRegisterForChanges(IntPtr.Zero, out regHandler, handler, IntPtr.Zero);
+                if (res != 0)
+                {
+                    gHandle.Free();
+                    throw new ApplicationException("WscRegisterForChanges failed: 0x" + res.ToString("x"));
+                }
             }
             else
             {

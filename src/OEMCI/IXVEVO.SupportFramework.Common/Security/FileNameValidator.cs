@@ -22,7 +22,7 @@ namespace IXVEVO.SupportFramework.Common.Security
 
             try
             {
-                string pathWindows = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Windows");
+                string pathWindows = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), @"Windows\");
                 if (!fileName.ToLowerInvariant().StartsWith(pathWindows.ToLowerInvariant()))
                 {
                     // Check File Hard Links
@@ -36,10 +36,11 @@ namespace IXVEVO.SupportFramework.Common.Security
             catch (Exception Exp)
             {
                 if (DebugLog.IsDebug) DebugLog.LogDebugMessage("Exception when check file link: " + Exp.Message);
+                return false;
             }
 
             string filepath = fileName;
-            if (!string.IsNullOrEmpty(Path.GetExtension(fileName)))
+            if (!Directory.Exists(fileName))
             {
                 filepath = Path.GetDirectoryName(fileName);
             }
@@ -57,6 +58,7 @@ namespace IXVEVO.SupportFramework.Common.Security
             {
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("JunctionPoint check exception: " + exp.ToString());
+                return false;
             }
 
             return true;

@@ -108,11 +108,11 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                     {
                         m_DebugFlagRegkey.SetValue("debug", m_IsDebug.ToString());
                         m_DebugFlagRegkey.Flush();
-                        InitializeLog(false); // SA4SMB currently doesn't use PID pred string
                     }
                     catch (Exception)
                     {
                     }
+                    InitializeLog(false); // SA4SMB currently doesn't use PID pred string
 
                 }
             }
@@ -169,7 +169,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
         }
         private static void recordDebuglogExceptions(string context, System.Exception exp)
         {
-            File.AppendAllText(System.IO.Path.Combine(m_LogFolder, "DebugLogException.txt"), DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + " in " + context + ": " + exp.ToString() + "; m_LogFolder=" + m_LogFolder);
+            File.AppendAllText(System.IO.Path.Combine(m_LogFolder, "DebugLogException.txt"), DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + " in " + context + ": " + exp.ToString() + "; m_LogFolder=" + m_LogFolder + Environment.NewLine);
         }
 
         /// <summary>
@@ -258,6 +258,8 @@ namespace IXVEVO.SupportFramework.Common.Utilities
         /// </summary>
         public static void Init(string debugFlagRegKeyPath, string logFolder, string logFileName, bool clearLog = false, bool usePIDPrefix = false)
         {
+            if (!string.IsNullOrEmpty(debugFlagRegKeyPath))
+                m_DebugFlagRegKeyPath = debugFlagRegKeyPath;
             //if flag register key path is empty, use the current default value {Software\MellaDor\HPSATest}".
             if (m_DebugFlagRegKeyPath == string.Empty)
             {
@@ -270,6 +272,8 @@ namespace IXVEVO.SupportFramework.Common.Utilities
             }
             debugFlagRegKeyPath = m_DebugFlagRegKeyPath;
 
+            if (!string.IsNullOrEmpty(logFolder))
+                m_LogFolder = logFolder;
             //if log folder is empty, use the default path.
             if (m_LogFolder == string.Empty)
             {
@@ -277,6 +281,9 @@ namespace IXVEVO.SupportFramework.Common.Utilities
             }
             logFolder = m_LogFolder;
 
+            if (m_DebugFlagRegkey != null)
+                m_DebugFlagRegkey.Close();
+            m_DebugFlagRegkey = null;
             try
             {
                 m_DebugFlagRegkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(debugFlagRegKeyPath, true);
@@ -452,6 +459,9 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                 // otherwise from this point on, we'll never log any message any more.
                 // reset flush flag
                 FlushEntered = false;
+                // a message added before the flag was reset found the flush in progress: write it too
+                if (!exception && m_Messages.Count > 0)
+                    new Thread(new ThreadStart(FlushNoWait)).Start();
             }
         }
 
@@ -493,34 +503,34 @@ namespace IXVEVO.SupportFramework.Common.Utilities
             if (!m_IsDebug)
                 return;
 
-            if (indent == IndentType.Indent)
+            lock (MessageLock)
             {
-                m_IndentCount += 2;
-            }
-            else if (indent == IndentType.Outdent)
-            {
-                m_IndentCount -= 2;
-                if (m_IndentCount < 0)
+                if (indent == IndentType.Indent)
                 {
-                    m_IndentCount = 0;
+                    m_IndentCount += 2;
                 }
-                m_IndentStr = m_IndentCount > 0 ? string.Empty.PadRight(m_IndentCount) : string.Empty;//made this line keep consistent with the while loop below
-            }
+                else if (indent == IndentType.Outdent)
+                {
+                    m_IndentCount -= 2;
+                    if (m_IndentCount < 0)
+                    {
+                        m_IndentCount = 0;
+                    }
+                    m_IndentStr = m_IndentCount > 0 ? string.Empty.PadRight(m_IndentCount) : string.Empty;//made this line keep consistent with the while loop below
+                }
 
-            try
-            {
-                lock (MessageLock)
+                try
                 {
                     if (logMessage != null)
                         m_Messages.Add(System.DateTime.Now.ToString() + PIDPrefix + ':' + " " + m_IndentStr
                         + logMessage);
                 }
-            }
-            catch {}
+                catch {}
 
-            if (indent == IndentType.Indent)
-            {
-                m_IndentStr = string.Empty.PadRight(m_IndentCount);//made this line keep consistent with the while loop below
+                if (indent == IndentType.Indent)
+                {
+                    m_IndentStr = string.Empty.PadRight(m_IndentCount);//made this line keep consistent with the while loop below
+                }
             }
         }
         #endregion
