@@ -249,7 +249,7 @@ namespace ProductConfig
                                             var index = item.Index;
                                             if (index.Contains("1"))
                                             {
-                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "1").Count() == 0;
+                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "1").Count() != 0;
                                                 var tmpErrid = "0";
                                                 var tmpFailId = "0";
                                                 var tmpIndex = "0";
@@ -278,7 +278,7 @@ namespace ProductConfig
                                             var index = item.Index;
                                             if (index.Contains("0"))
                                             {
-                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "0").Count() == 0;
+                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "0").Count() != 0;
                                                 var tmpErrid = "0";
                                                 var tmpFailId = "0";
                                                 var tmpIndex = "0";

@@ -39,7 +39,7 @@ namespace ProductConfig
                             }
                             else
                             {
-                                DateTime fileLastModifyTime = fileInfos[0].LastWriteTimeUtc;
+                                DateTime fileLastModifyTime = fileInfos.Where(f => !f.Name.StartsWith("Specification")).Select(f => f.LastWriteTimeUtc).DefaultIfEmpty().Max();
                                 bool newTimeLater = CompareLastRunScanDate(fileLastModifyTime);
                                 if (newTimeLater) newJobExist = true;
                             }

@@ -230,6 +230,27 @@ namespace ProductConfig.Tests
         }
 
         [Fact]
+        public void EachPrinterNeedsHPWSDByItsOwnWarrantyEndDate()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Printer("withwed", wsd: TestMachine.Day(-30), wed: TestMachine.Day(300));
+                machine.Printer("nowed", wsd: TestMachine.Day(-30));
+                var operation = new WarrantyOperation();
+                bool withWed = true, noWed = false;
+
+                machine.Call(() =>
+                {
+                    withWed = operation.IsConditionMeetForHPWSD(new Warranty { UserDevice = new UserDevice { SerialNumber = "withwed", FullSerialNumber = "withwed", ProductType = "1" } });
+                    noWed = operation.IsConditionMeetForHPWSD(new Warranty { UserDevice = new UserDevice { SerialNumber = "nowed", FullSerialNumber = "nowed", ProductType = "1" } });
+                });
+
+                Assert.False(withWed);
+                Assert.True(noWed);
+            }
+        }
+
+        [Fact]
         public void NoDeviceNeedsHPWSDWithoutTheWarrantyOptIn()
         {
             using (var machine = new TestMachine())
@@ -270,10 +291,26 @@ namespace ProductConfig.Tests
                 machine.Printer("p1").SetValue("Location", "127.0.0.1");
                 machine.Hklm(TestMachine.HpsaKey + @"\HPHC").SetValue("LastRunScanMessage", DateTime.Now.AddDays(-1).ToString("MM+dd+yyyy+HH+mm+ss"));
                 TestMachine.Ledm("p1", "ConsumableConfigDyn", "ccdyn", TestMachine.Consumable("ink", "K", "60", "OK"));
+                // one file of three newer than the last scan: new data only when it is not the specification file
+                string[] names = { "Specification", "ConsumableConfigDyn", "ProductUsageDyn" };
+                foreach (string newer in names)
+                {
+                    string serial = "new" + newer.ToLowerInvariant();
+                    machine.Printer(serial).SetValue("Location", "127.0.0.1");
+                    foreach (string name in names)
+                    {
+                        string file = TestMachine.File(TestMachine.DevicesFolder + serial + "/" + name + ".xml", "<" + name + "/>");
+                        if (name != newer)
+                            File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-2));
+                    }
+                }
 
                 machine.Run();
 
                 Assert.StartsWith("{\"Status\":\"1\"^\"ConnectionType\":\"Network\"", TestMachine.Device("p1", "Connectivity"));
+                Assert.StartsWith("{\"Status\":\"0\"", TestMachine.Device("newspecification", "Connectivity"));
+                Assert.StartsWith("{\"Status\":\"1\"", TestMachine.Device("newconsumableconfigdyn", "Connectivity"));
+                Assert.StartsWith("{\"Status\":\"1\"", TestMachine.Device("newproductusagedyn", "Connectivity"));
             }
         }
 

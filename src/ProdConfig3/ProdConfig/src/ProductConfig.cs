@@ -3071,7 +3071,7 @@ namespace ProdConfig
                             string designCapacity = doc.GetElementsByTagName("DesignCapacity")[0].InnerText;
                             string currentCapacity = doc.GetElementsByTagName("LastFullChargeCapacity")[0].InnerText;
                             string batteryName = doc.GetElementsByTagName("CTLabel")[0].InnerText;
-                            int realCapacity = (Convert.ToInt16(currentCapacity) * 100) / Convert.ToInt16(designCapacity);
+                            int realCapacity = (Convert.ToInt32(currentCapacity) * 100) / Convert.ToInt32(designCapacity);
                             string serialNumber = doc.GetElementsByTagName("SerialNumber")[0].InnerText;
 
                             DebugLog.LogDebugMessage("Battery" + (i + 1) + " : " + batteryName + "," + realCapacity + "%," + serialNumber);

@@ -70,7 +70,7 @@ namespace ProductConfig
         /// <summary>
         /// Warranty Expiration Date
         /// </summary>
-        private static DateTime _WED = DateTime.MinValue;
+        private DateTime _WED = DateTime.MinValue;
         public DateTime WED
         {
             get
