@@ -337,12 +337,14 @@ namespace ProductConfig
                                             DebugLog.LogDebugMessage("WMI query Index:" + i);
                                         if (i == index)
                                         {
-                                            sn = currentObject["SerialNumber"].ToString().Trim();
+                                            sn = Convert.ToString(currentObject["SerialNumber"]).Trim();
                                             if (DebugLog.IsDebug)
                                                 DebugLog.LogDebugMessage("WMI query SN:" + sn);
                                             break;
                                         }
                                     }
+                                    objectCollection.Dispose();
+                                    searcher.Dispose();
                                     var eventDate2 = item.EventDate;
                                     var value2 = "0";
                                     var eId = "0";

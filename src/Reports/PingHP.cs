@@ -169,7 +169,8 @@ namespace ProdConfig
                 }
 
                 RegistryKey tempKey = Registry.LocalMachine.OpenSubKey(ConstantPaths.HPHC_HKLM);
-                string ScheduleState = (string)tempKey.GetValue("Install", "");
+                string ScheduleState = tempKey == null ? "" : (string)tempKey.GetValue("Install", "");
+                if (tempKey != null) tempKey.Close();
                 if (ScheduleState != "0")
                 {
                     string sessionId = GetSessionId();
@@ -1342,6 +1343,7 @@ namespace ProdConfig
                 RegistryKey tempKey = Registry.LocalMachine.OpenSubKey(HKLMSubKeyName);
                 if (tempKey == null) return "";
                 string tempValue = (string)tempKey.GetValue(valueName);
+                tempKey.Close();
                 if (!string.IsNullOrEmpty(tempValue))
                 {
                     if (isHPSADateStr)
@@ -2067,7 +2069,7 @@ namespace ProdConfig
 
             var consecutiveChars = 10;
 
-            for (int i = 0; i < Hex.Length - consecutiveChars; i++)
+            for (int i = 0; i <= Hex.Length - consecutiveChars; i++)
             {
                 if (uuid.Contains(Hex.Substring(i, consecutiveChars))) return false; //tests for ascendent sequences, matching 10 or more chars
                 if (uuid.Contains(new string(Hex.Reverse().ToArray()).Substring(i, consecutiveChars))) return false; //tests for descendent sequences, matching 10 or more chars

@@ -107,7 +107,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly List<ManagementBaseObject> items;
 
@@ -124,6 +124,10 @@ namespace System.Management
         public ManagementObjectEnumerator GetEnumerator()
         {
             return new ManagementObjectEnumerator(items);
+        }
+
+        public void Dispose()
+        {
         }
 
         public class ManagementObjectEnumerator

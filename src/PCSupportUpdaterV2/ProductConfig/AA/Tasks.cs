@@ -216,6 +216,8 @@ namespace ProductConfig
             try
             {
                 TaskSchedulerClass ts = new TaskSchedulerClass();
+                if (!ts.Connected)
+                    connectSched(ts);
                 ITaskFolder tf = ts.GetFolder("\\MellaDor\\IXVEVO Support Assistant");
                 if (tf != null)
                 {
@@ -241,6 +243,7 @@ namespace ProductConfig
                 p.StartInfo = psi;
                 p.Start();
                 p.WaitForExit();
+                p.Close();
             }
         }
 

@@ -214,7 +214,7 @@ namespace ProdConfig
                                     if (eachSKUNode.SelectSingleNode("Id[.='" + prodno + "']") != null)
                                     {
                                         target.SetValue(keyName, keyValue);
-                                        if (prodNode != null)
+                                        if (prodNode != null && hpsaHklm != null)
                                         {
                                             // Does find the production node.
                                             hpsaHklm.SetValue("ProductID", prodNode.InnerText);
@@ -245,7 +245,7 @@ namespace ProdConfig
                                             if (found)
                                             {
                                                 target.SetValue(keyName, keyValue);
-                                                if (prodNode != null)
+                                                if (prodNode != null && hpsaHklm != null)
                                                 {
                                                     // Does find the production node.
                                                     hpsaHklm.SetValue("ProductID", prodNode.InnerText);
@@ -836,7 +836,7 @@ namespace ProdConfig
             {
                 _warranty.CleanData();
                 _warranty.UserDevice = userDevice;
-                if (_warranty.WED != DateTime.MinValue && _warranty.WSD.AddDays(91) < DateTime.Today)
+                if (_warranty.WED != DateTime.MinValue && _warranty.WSD != DateTime.MinValue && _warranty.WSD.AddDays(91) < DateTime.Today)
                 {
                     return true;
                 }
@@ -2138,8 +2138,11 @@ namespace ProdConfig
                                     if (DebugLog.IsDebug)
                                         DebugLog.LogDebugMessage("Exception when trying to set the location info:" + ex.Message);
                                 }
-                                DynamicInvoke.Cleanup(diagFile, deviceClass);
-                                Marshal.ReleaseComObject(objDevice);
+                                finally
+                                {
+                                    DynamicInvoke.Cleanup(diagFile, deviceClass);
+                                    Marshal.ReleaseComObject(objDevice);
+                                }
                             }
                         }
                     }

@@ -82,7 +82,7 @@ namespace ProductConfig
                         int indexType = item.IndexOf("_");
                         int indexLevel = value.IndexOf(":");
                         string name = item.Substring(indexType + 1, item.Length - indexType - 1);//+1:'_'
-                        string level = value.Substring(indexLevel + 1, value.Length - indexLevel - 1);//+=1:':'
+                        string level = value.Substring(indexLevel + 1, value.Length - indexLevel - 1).Split(':')[0];//+=1:':'
                         values += (values != string.Empty ? "&" : string.Empty) + "ink_" + name.ToLower() + "=" + level;
                     }
                 }
@@ -369,9 +369,8 @@ namespace ProductConfig
                             DebugLog.LogDebugMessage("Add the eventCodes node for new added printer:" + serialNumber);
                         if (tuples.Count() != 0)
                         {
-                            string str = tuples[0].Item1;
-                            string strTi = tuples[0].Item2;
-                            usageInfo.UsageHistory.EventCodes.Add(new EventCode() { D = ProductUsageDynModifyTime, C = str + "(" + strTi + ")" });
+                            flag = false;
+                            usageInfo.UsageHistory.EventCodes.Add(new EventCode() { D = ProductUsageDynModifyTime, C = string.Join(",", tuples.Select(item => item.Item1 + "(" + item.Item2 + ")").Distinct()) });
                         }
                     }
                     else

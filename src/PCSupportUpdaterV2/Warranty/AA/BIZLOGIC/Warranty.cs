@@ -77,25 +77,26 @@ namespace ProductConfig
             {
                 try
                 {
-                    RegistryKey warrantyKey = CreateWarrantyKey();
-
-                    //retreive the value in registry only once
-                    if (_WED == DateTime.MinValue)
+                    using (RegistryKey warrantyKey = CreateWarrantyKey())
                     {
-                        if (warrantyKey == null)
-                            return DateTime.MinValue;
+                        //retreive the value in registry only once
+                        if (_WED == DateTime.MinValue)
+                        {
+                            if (warrantyKey == null)
+                                return DateTime.MinValue;
 
-                        string strExpDate = (string)warrantyKey.GetValue("WED", "");
+                            string strExpDate = (string)warrantyKey.GetValue("WED", "");
 
-                        if (string.IsNullOrEmpty(strExpDate) || strExpDate.ToLowerInvariant() == "00000000")
-                            return DateTime.MinValue;
-                        //convert yyyyMMdd to DateTime with yyyy-MM-dd
-                        _WED = new System.DateTime(Convert.ToInt32(strExpDate.Substring(0, 4)),
-                                                    Convert.ToInt32(strExpDate.Substring(4, 2)),
-                                                    Convert.ToInt32(strExpDate.Substring(6, 2)));
+                            if (string.IsNullOrEmpty(strExpDate) || strExpDate.ToLowerInvariant() == "00000000")
+                                return DateTime.MinValue;
+                            //convert yyyyMMdd to DateTime with yyyy-MM-dd
+                            _WED = new System.DateTime(Convert.ToInt32(strExpDate.Substring(0, 4)),
+                                                        Convert.ToInt32(strExpDate.Substring(4, 2)),
+                                                        Convert.ToInt32(strExpDate.Substring(6, 2)));
+                        }
+
+                        return _WED;
                     }
-
-                    return _WED;
 
                 }
                 catch (Exception ex)
@@ -114,25 +115,26 @@ namespace ProductConfig
             {
                 try
                 {
-                    RegistryKey warrantyKey = CreateWarrantyKey();
-
-                    //retreive the value in registry only once
-                    if (_CED == DateTime.MinValue)
+                    using (RegistryKey warrantyKey = CreateWarrantyKey())
                     {
-                        if (warrantyKey == null)
-                            return DateTime.MinValue;
+                        //retreive the value in registry only once
+                        if (_CED == DateTime.MinValue)
+                        {
+                            if (warrantyKey == null)
+                                return DateTime.MinValue;
 
-                        string strExpDate = (string)warrantyKey.GetValue("CED", "");
+                            string strExpDate = (string)warrantyKey.GetValue("CED", "");
 
-                        if (string.IsNullOrEmpty(strExpDate) || strExpDate.ToLowerInvariant() == "00000000")
-                            return DateTime.MinValue;
-                        //convert yyyyMMdd to DateTime with yyyy-MM-dd
-                        _CED = new System.DateTime(Convert.ToInt32(strExpDate.Substring(0, 4)),
-                                                    Convert.ToInt32(strExpDate.Substring(4, 2)),
-                                                    Convert.ToInt32(strExpDate.Substring(6, 2)));
+                            if (string.IsNullOrEmpty(strExpDate) || strExpDate.ToLowerInvariant() == "00000000")
+                                return DateTime.MinValue;
+                            //convert yyyyMMdd to DateTime with yyyy-MM-dd
+                            _CED = new System.DateTime(Convert.ToInt32(strExpDate.Substring(0, 4)),
+                                                        Convert.ToInt32(strExpDate.Substring(4, 2)),
+                                                        Convert.ToInt32(strExpDate.Substring(6, 2)));
+                        }
+
+                        return _CED;
                     }
-
-                    return _CED;
 
                 }
                 catch (Exception ex)
@@ -151,25 +153,26 @@ namespace ProductConfig
             {
                 try
                 {
-                    RegistryKey warrantyKey = CreateWarrantyKey();
-
-                    //retreive the value in registry only once
-                    if (_WSD == DateTime.MinValue)
+                    using (RegistryKey warrantyKey = CreateWarrantyKey())
                     {
-                        if (warrantyKey == null)
-                            return DateTime.MinValue;
+                        //retreive the value in registry only once
+                        if (_WSD == DateTime.MinValue)
+                        {
+                            if (warrantyKey == null)
+                                return DateTime.MinValue;
 
-                        string strExpDate = (string)warrantyKey.GetValue("WSD", "");
+                            string strExpDate = (string)warrantyKey.GetValue("WSD", "");
 
-                        if (string.IsNullOrEmpty(strExpDate) || strExpDate.ToLowerInvariant() == "00000000")
-                            return DateTime.MinValue;
-                        //convert yyyyMMdd to DateTime with yyyy-MM-dd
-                        _WSD = new System.DateTime(Convert.ToInt32(strExpDate.Substring(0, 4)),
-                                                    Convert.ToInt32(strExpDate.Substring(4, 2)),
-                                                    Convert.ToInt32(strExpDate.Substring(6, 2)));
+                            if (string.IsNullOrEmpty(strExpDate) || strExpDate.ToLowerInvariant() == "00000000")
+                                return DateTime.MinValue;
+                            //convert yyyyMMdd to DateTime with yyyy-MM-dd
+                            _WSD = new System.DateTime(Convert.ToInt32(strExpDate.Substring(0, 4)),
+                                                        Convert.ToInt32(strExpDate.Substring(4, 2)),
+                                                        Convert.ToInt32(strExpDate.Substring(6, 2)));
+                        }
+
+                        return _WSD;
                     }
-
-                    return _WSD;
 
                 }
                 catch (Exception ex)
@@ -332,15 +335,16 @@ namespace ProductConfig
                 string msgCodes = "";
                 try
                 {
-                    RegistryKey warrantyKey = CreateWarrantyKey();
+                    using (RegistryKey warrantyKey = CreateWarrantyKey())
+                    {
+                        if (warrantyKey == null)
+                            return msgCodes;
 
-                    if (warrantyKey == null)
+                        //200,201,301,302,305,319,401,403,404,405,452,453,454,459,460
+                        msgCodes = warrantyKey.GetValue("MsgCodes", "").ToString();
+
                         return msgCodes;
-
-                    //200,201,301,302,305,319,401,403,404,405,452,453,454,459,460
-                    msgCodes = warrantyKey.GetValue("MsgCodes", "").ToString();
-
-                    return msgCodes;
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -200,6 +200,7 @@ namespace ProductConfig
                         return string.Empty;
 
                     byte[] buf = (byte[])rk.GetValue("SMBiosData");
+                    rk.Close();
                     string fbyte = Encoding.Default.GetString(buf);
 
                     //FByteString is contained between FBYTE#  and . char
@@ -318,6 +319,7 @@ namespace ProductConfig
                 if (regkey == null) { } else
                 {
                     string RSFile = Convert.ToString(regkey.GetValue("RStonePost", ""));
+                    regkey.Close();
 
                     retval = getINIValue(RSFile, "PCSUBBRAND=");
                 }
