@@ -249,7 +249,7 @@ namespace ProductConfig
                                             var index = item.Index;
                                             if (index.Contains("1"))
                                             {
-                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "1").Count() == 0;
+                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "1").Count() != 0;
                                                 var tmpErrid = "0";
                                                 var tmpFailId = "0";
                                                 var tmpIndex = "0";
@@ -278,7 +278,7 @@ namespace ProductConfig
                                             var index = item.Index;
                                             if (index.Contains("0"))
                                             {
-                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "0").Count() == 0;
+                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "0").Count() != 0;
                                                 var tmpErrid = "0";
                                                 var tmpFailId = "0";
                                                 var tmpIndex = "0";
@@ -337,12 +337,14 @@ namespace ProductConfig
                                             DebugLog.LogDebugMessage("WMI query Index:" + i);
                                         if (i == index)
                                         {
-                                            sn = currentObject["SerialNumber"].ToString().Trim();
+                                            sn = Convert.ToString(currentObject["SerialNumber"]).Trim();
                                             if (DebugLog.IsDebug)
                                                 DebugLog.LogDebugMessage("WMI query SN:" + sn);
                                             break;
                                         }
                                     }
+                                    objectCollection.Dispose();
+                                    searcher.Dispose();
                                     var eventDate2 = item.EventDate;
                                     var value2 = "0";
                                     var eId = "0";
