@@ -451,16 +451,16 @@ namespace ProdConfig
                 return null;
 
             List<XmlNode> xmlNodes = new List<XmlNode>();
-            bool hasNoOrderNode = true;
+            bool allHaveOrderNode = true;
             foreach (XmlNode eachSKUNode in skuXmlDoc.DocumentElement.SelectNodes("SKUS/SKU"))
             {
                 xmlNodes.Add(eachSKUNode);
                 XmlNode orderNode = eachSKUNode.SelectSingleNode("ProcessingOrder");
                 if (orderNode == null)
-                    hasNoOrderNode = false;
+                    allHaveOrderNode = false;
             }
 
-            if (hasNoOrderNode == false)
+            if (allHaveOrderNode == false)
                 return xmlNodes;
 
             for (int i = xmlNodes.Count - 1; i > 0; i--)
@@ -471,9 +471,9 @@ namespace ProdConfig
                 {
                     XmlNode jNode = xmlNodes[j].SelectSingleNode("ProcessingOrder");
                     int jOrder = Convert.ToInt32(jNode.InnerText);
-                    XmlNode jlNode = xmlNodes[j + 1].SelectSingleNode("ProcessingOrder");
-                    int jlOrder = Convert.ToInt32(jlNode.InnerText);
-                    if (jOrder > jlOrder)
+                    XmlNode nextNode = xmlNodes[j + 1].SelectSingleNode("ProcessingOrder");
+                    int nextOrder = Convert.ToInt32(nextNode.InnerText);
+                    if (jOrder > nextOrder)
                     {
                         XmlNode jTempNode = xmlNodes[j];
                         xmlNodes[j] = xmlNodes[j + 1];
@@ -509,9 +509,9 @@ namespace ProdConfig
                 {
                     // Get the value from WMI
                     ManagementObjectSearcher systemSKU = new ManagementObjectSearcher("root\\cimv2", "Select * from Win32_BaseBoard");
-                    foreach (ManagementObject mJRootCS in systemSKU.Get())
+                    foreach (ManagementObject baseBoard in systemSKU.Get())
                     {
-                        sysid = mJRootCS["Product"].ToString();
+                        sysid = baseBoard["Product"].ToString();
                     }
                 }
             }
@@ -1101,8 +1101,8 @@ namespace ProdConfig
             }
 
             // need to check whether it exists or not
-            string s = Common.GetShortcutTarget(launchdoc);
-            if (System.IO.File.Exists(s) || Directory.Exists(s))
+            string shortcutTarget = Common.GetShortcutTarget(launchdoc);
+            if (System.IO.File.Exists(shortcutTarget) || Directory.Exists(shortcutTarget))
             {
                 return true;
             }
@@ -1918,7 +1918,7 @@ namespace ProdConfig
         private static void RetrieveLEDMData(UserDevice device, List<string> filePaths)
         {
             var diagFile = ConstantPaths.Modules_Framework + "\\IdfSoftware.Harvesters.dll";
-            var unifilfile = ConstantPaths.Modules_Framework + "\\IdfSoftware.Contracts.dll";
+            var contractsFile = ConstantPaths.Modules_Framework + "\\IdfSoftware.Contracts.dll";
             var unifiedLedmIo = "IdfSoftware.Harvesters.UnifiedLedmIo";
             var unifiedLedmSource = "IdfSoftware.Contracts.UnifiedLedmSource";
             Stopwatch sw = new Stopwatch();
@@ -1927,7 +1927,7 @@ namespace ProdConfig
             try
             {
                 // STEP 2. Create the LEDM source and the LEDM io for the device location
-                var source = DynamicInvoke.Invoke(unifilfile, unifiedLedmSource, null, null, null, true); // Enum
+                var source = DynamicInvoke.Invoke(contractsFile, unifiedLedmSource, null, null, null, true); // Enum
                 object[] oUnifiedLedmInput = new object[] { source, device.Location };
                 var ledmIo = DynamicInvoke.Invoke(diagFile, unifiedLedmIo, null, oUnifiedLedmInput, null, false);
                 foreach (var path in filePaths)
@@ -1963,7 +1963,7 @@ namespace ProdConfig
                 }
                 ProcessLedmData(device);
                 DynamicInvoke.Cleanup(diagFile, unifiedLedmIo);
-                DynamicInvoke.Cleanup(unifilfile, unifiedLedmSource);
+                DynamicInvoke.Cleanup(contractsFile, unifiedLedmSource);
             }
             catch (Exception ex)
             {
@@ -1989,7 +1989,7 @@ namespace ProdConfig
                 if (nodeList != null)
                 {
                     bool foundSubsNode = false;
-                    var flag = "0";
+                    var maslFlag = "0";
                     foreach (XmlNode consumableNode in nodeList)
                     {
                         // Check whether the value is "Ink"
@@ -2009,16 +2009,16 @@ namespace ProdConfig
                         if (subsNode.InnerText.ToUpper() == "TRUE") // Print anywhere
                         {
                             //Create registry entry as Masl key
-                            flag = "1";
+                            maslFlag = "1";
                             break;
                         }
                     }
                     if (foundSubsNode)
                     {
                         //Create registry entry as Masl key
-                        Common.OperateKeyForDevice(device.SerialNumber, "Masl", flag, device.IsRemote, true);
+                        Common.OperateKeyForDevice(device.SerialNumber, "Masl", maslFlag, device.IsRemote, true);
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("masl flag for printer " + device.SerialNumber + "(" + device.Location + "): " + flag.ToString());
+                            DebugLog.LogDebugMessage("masl flag for printer " + device.SerialNumber + "(" + device.Location + "): " + maslFlag.ToString());
                     }
                 }
             }
@@ -2667,8 +2667,8 @@ namespace ProdConfig
                         {
                             if (subkeyname.StartsWith("AD2F1837.HPPCHardwareDiagnosticsWindows"))
                             {
-                                var subhclkey = subkeyname.Substring(subkeyname.IndexOf("_") + 1);
-                                var versionStr = subhclkey.Substring(0, subhclkey.IndexOf("_"));
+                                var versionAndRest = subkeyname.Substring(subkeyname.IndexOf("_") + 1);
+                                var versionStr = versionAndRest.Substring(0, versionAndRest.IndexOf("_"));
                                 Version currentVersion = new Version(versionStr);
                                 if (currentVersion >= new Version("1.5.6.0")) // minimal version of hw diag uwp that supports hpdiags protocol
                                 {
@@ -2714,9 +2714,9 @@ namespace ProdConfig
                         {
                             using (var deviceKey = machineKey.OpenSubKey(subkeyname, true))
                             {
-                                string isPrinterNetwork = (string)deviceKey.GetValue("Location", "");
+                                string location = (string)deviceKey.GetValue("Location", "");
                                 string productType = (string)deviceKey.GetValue("ProductType", "1");
-                                if ((productType == "1") && !string.IsNullOrEmpty(isPrinterNetwork))
+                                if ((productType == "1") && !string.IsNullOrEmpty(location))
                                 {
                                     var directory = new DirectoryInfo(filePath + subkeyname);
                                     if (directory.Exists)
@@ -2748,9 +2748,9 @@ namespace ProdConfig
                         {
                             using (var deviceKey = userKey.OpenSubKey(subkeyname, true))
                             {
-                                string isPrinterNetwork = (string)deviceKey.GetValue("Location", "");
+                                string location = (string)deviceKey.GetValue("Location", "");
                                 string productType = (string)deviceKey.GetValue("ProductType", "1");
-                                if ((productType == "1") && !string.IsNullOrEmpty(isPrinterNetwork))
+                                if ((productType == "1") && !string.IsNullOrEmpty(location))
                                 {
                                     var directory = new DirectoryInfo(filePath + subkeyname);
                                     if (directory.Exists)
@@ -3425,8 +3425,8 @@ namespace ProdConfig
                                 string failureID = attribute["FailureID"];
                                 int resultCode = Convert.ToInt32(attribute["ResultCode"].Replace("h", ""), 16);
                                 bool hasbatteryLastOne = previousEventDatas.Where(e => e.Category == "Battery.Health").Count() == 0 ? false : true;
-                                bool isMeet1 = resultCode >= 0 && resultCode <= 4; // battery check pass code value
-                                if (!isMeet1)
+                                bool isPassingCode = resultCode >= 0 && resultCode <= 4; // battery check pass code value
+                                if (!isPassingCode)
                                 {
                                     batteryFound = true;
                                     string errorId = null;//battery problem
@@ -3465,10 +3465,10 @@ namespace ProdConfig
                                                         eacherrorId = eachevent.ErrorId;
                                                         finailureID = eachevent.FailureId;
                                                     }
-                                                    string category1 = eachevent.Category;
+                                                    string previousCategory = eachevent.Category;
                                                     string eachvalue = Convert.ToInt32(eachattribute["ResultCode"].Replace("h", ""), 16).ToString();
                                                     string previousComponentSN = eachevent.ComponentSN;
-                                                    events.Add(new Event { Category = category1, Value = eachvalue, EventDate = eventDate, ErrorId = eacherrorId, FailureId = finailureID, ComponentSN = previousComponentSN, Index = index });
+                                                    events.Add(new Event { Category = previousCategory, Value = eachvalue, EventDate = eventDate, ErrorId = eacherrorId, FailureId = finailureID, ComponentSN = previousComponentSN, Index = index });
                                                 }
                                             }
                                         }
@@ -3495,10 +3495,10 @@ namespace ProdConfig
                                                         eacherrorId = eachevent.ErrorId;
                                                         finailureID = eachevent.FailureId;
                                                     }
-                                                    string category1 = eachevent.Category;
+                                                    string previousCategory = eachevent.Category;
                                                     string eachvalue = Convert.ToInt32(eachattribute["ResultCode"].Replace("h", ""), 16).ToString();
                                                     string previousComponentSN = eachevent.ComponentSN;
-                                                    events.Add(new Event { Category = category1, Value = eachvalue, EventDate = eventDate, ErrorId = eacherrorId, FailureId = finailureID, ComponentSN = previousComponentSN, Index = index });
+                                                    events.Add(new Event { Category = previousCategory, Value = eachvalue, EventDate = eventDate, ErrorId = eacherrorId, FailureId = finailureID, ComponentSN = previousComponentSN, Index = index });
                                                 }
                                             }
                                         }
@@ -3608,10 +3608,10 @@ namespace ProdConfig
                                                             eacherrorId = eachevent.ErrorId;
                                                             finailureID = eachevent.FailureId;
                                                         }
-                                                        string category1 = eachevent.Category;
-                                                        string eventDate1 = eachevent.EventDate;
+                                                        string previousCategory = eachevent.Category;
+                                                        string previousEventDate = eachevent.EventDate;
                                                         string previousComponentSN = eachevent.ComponentSN;
-                                                        events.Add(new Event { Category = category1, Value = eachvalue, EventDate = eventDate1, ErrorId = eacherrorId, FailureId = finailureID, ComponentSN = previousComponentSN, Index = indexvalue });
+                                                        events.Add(new Event { Category = previousCategory, Value = eachvalue, EventDate = previousEventDate, ErrorId = eacherrorId, FailureId = finailureID, ComponentSN = previousComponentSN, Index = indexvalue });
                                                     }
                                                 }
                                             }
@@ -3638,10 +3638,10 @@ namespace ProdConfig
                                                             finailureID = eachevent.FailureId;
                                                         }
 
-                                                        string category1 = eachevent.Category;
-                                                        string eventDate1 = eachevent.EventDate;
+                                                        string previousCategory = eachevent.Category;
+                                                        string previousEventDate = eachevent.EventDate;
                                                         string previousComponentSN = eachevent.ComponentSN;
-                                                        events.Add(new Event { Category = category1, Value = eachvalue, EventDate = eventDate1, ErrorId = eacherrorId, FailureId = finailureID, ComponentSN = previousComponentSN, Index = indexvalue });
+                                                        events.Add(new Event { Category = previousCategory, Value = eachvalue, EventDate = previousEventDate, ErrorId = eacherrorId, FailureId = finailureID, ComponentSN = previousComponentSN, Index = indexvalue });
                                                     }
                                                 }
                                             }
@@ -3664,7 +3664,7 @@ namespace ProdConfig
                                         foreach (var item in hddPreviousEventDatas)
                                         {
                                             string componentSN = string.Empty;
-                                            var indexs = item.Index;
+                                            var previousIndex = item.Index;
 
                                             ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_DiskDrive");
                                             ManagementObjectCollection managementObjectCollection = searcher.Get();
@@ -3678,7 +3678,7 @@ namespace ProdConfig
                                                 var index = mo["Index"].ToString().Trim();
                                                 if (DebugLog.IsDebug)
                                                     DebugLog.LogDebugMessage("WMI query Index:" + index);
-                                                if (index == indexs)
+                                                if (index == previousIndex)
                                                 {
                                                     componentSN = mo["SerialNumber"].ToString().Trim();
                                                     if (DebugLog.IsDebug)
@@ -3690,7 +3690,7 @@ namespace ProdConfig
                                             string value = "0";
                                             string errorId = "0";
                                             string failureId = "0";
-                                            events.Add(new Event { Category = category, Value = value, EventDate = eventDate, ErrorId = errorId, FailureId = failureId, ComponentSN = componentSN, Index = indexs });
+                                            events.Add(new Event { Category = category, Value = value, EventDate = eventDate, ErrorId = errorId, FailureId = failureId, ComponentSN = componentSN, Index = previousIndex });
                                         }
                                     }
                                     catch (Exception ex)
