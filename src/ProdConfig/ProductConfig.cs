@@ -38,7 +38,7 @@ namespace ProdConfig
                     DebugLog.Init(ConstantPaths.HP_HKLM + "\\HPSATest", ConstantPaths.Fwork_PrgramData + "\\Debug", "ProductConfig");
 
                     if (DebugLog.IsDebug)
-                        DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion.ToString() + "============");
+                        DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion + "============");
 
                     CreateTaskToCallProductConfig();
 
@@ -1259,8 +1259,7 @@ namespace ProdConfig
                 }
                 if (String.IsNullOrEmpty(device.ProductAudience) && productTypeList.Contains(device.ProductType) && !String.IsNullOrEmpty(device.ProductLineCode))
                 {
-                    string val = Common.GetProductAudience(device.ProductLineCode, device.ProductType);
-                    device.DeviceKey.SetValue("ProductAudience", val);
+                    device.DeviceKey.SetValue("ProductAudience", Common.GetProductAudience(device.ProductLineCode, device.ProductType));
                 }
             }
             catch (Exception ex)
@@ -2018,7 +2017,7 @@ namespace ProdConfig
                         //Create registry entry as Masl key
                         Common.OperateKeyForDevice(device.SerialNumber, "Masl", maslFlag, device.IsRemote, true);
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("masl flag for printer " + device.SerialNumber + "(" + device.Location + "): " + maslFlag.ToString());
+                            DebugLog.LogDebugMessage("masl flag for printer " + device.SerialNumber + "(" + device.Location + "): " + maslFlag);
                     }
                 }
             }
@@ -3004,7 +3003,7 @@ namespace ProdConfig
                     foreach (var capacity in capacities)
                     {
                         physicaldeviceKey.SetValue("Bc" + index, capacity.Value.Capacity);
-                        physicaldeviceKey.SetValue("Bc" + index + "Date", DateTime.Now.ToString("yyyyMMdd", new CultureInfo("en-US")).ToString());
+                        physicaldeviceKey.SetValue("Bc" + index + "Date", DateTime.Now.ToString("yyyyMMdd", new CultureInfo("en-US")));
                         physicaldeviceKey.SetValue("Battery" + index + "Sn", capacity.Value.SerialNumber);
                         index++;
                     }
