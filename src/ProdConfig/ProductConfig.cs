@@ -539,7 +539,7 @@ namespace ProdConfig
                         Assembly assembly = Assembly.LoadFile(targetLocation);
                         if (assembly != null)
                         {
-                            using (System.IO.Stream stream = assembly.GetManifestResourceStream("HPSF_SKU.HPSF_SKU.xml"))
+                            using (Stream stream = assembly.GetManifestResourceStream("HPSF_SKU.HPSF_SKU.xml"))
                             {
                                 using (StreamReader reader = new StreamReader(stream))
                                 {
@@ -1089,20 +1089,20 @@ namespace ProdConfig
         private static bool launchdocIsAvailable()
         {
             string launchdoc = "";
-            string windrive = Path.GetPathRoot(System.Environment.SystemDirectory);
+            string windrive = Path.GetPathRoot(Environment.SystemDirectory);
             launchdoc = windrive + @"swsetup\HP Documentation\launchdoc.lnk";
-            if (!System.IO.File.Exists(launchdoc))
+            if (!File.Exists(launchdoc))
             {
                 launchdoc = windrive + @"hp\documentation\launchdoc.lnk";
             }
-            if (!System.IO.File.Exists(launchdoc))
+            if (!File.Exists(launchdoc))
             {
                 return false;
             }
 
             // need to check whether it exists or not
             string shortcutTarget = Common.GetShortcutTarget(launchdoc);
-            if (System.IO.File.Exists(shortcutTarget) || Directory.Exists(shortcutTarget))
+            if (File.Exists(shortcutTarget) || Directory.Exists(shortcutTarget))
             {
                 return true;
             }
@@ -3031,11 +3031,11 @@ namespace ProdConfig
                     //Use different dll for differnt platform
                     net45 = "\\Net4.5";
                 }
-                if (System.IO.File.Exists(filePath + "\\HP\\Shared" + net45 + "\\Interop.hputilsLib.dll"))
+                if (File.Exists(filePath + "\\HP\\Shared" + net45 + "\\Interop.hputilsLib.dll"))
                 {
                     filePath = filePath + "\\HP\\Shared" + net45 + "\\Interop.hputilsLib.dll";
                 }
-                else if (System.IO.File.Exists(filePath + "\\MellaDor\\Shared" + net45 + "\\Interop.hputilsLib.dll"))
+                else if (File.Exists(filePath + "\\MellaDor\\Shared" + net45 + "\\Interop.hputilsLib.dll"))
                 {
                     filePath = filePath + "\\MellaDor\\Shared" + net45 + "\\Interop.hputilsLib.dll";
                 }
