@@ -889,10 +889,10 @@ namespace ProdConfig
                 url.Append("&wtyopt=" + optinStr);
             }
             // hpwsd version
-            string path_hpwsd = GetHPWSDVersion();
-            if (!string.IsNullOrEmpty(path_hpwsd))
+            string hpwsdVersion = GetHPWSDVersion();
+            if (!string.IsNullOrEmpty(hpwsdVersion))
             {
-                url.Append("&hpwsd=" + path_hpwsd);
+                url.Append("&hpwsd=" + hpwsdVersion);
             }
 
             bool isHPMachine = Common.IsHPMachine;
@@ -1108,14 +1108,14 @@ namespace ProdConfig
             {
                 if (userchoiceKey != null)
                 {
-                    object obj = userchoiceKey.GetValue("Progid");
-                    if (obj != null)
+                    object progId = userchoiceKey.GetValue("Progid");
+                    if (progId != null)
                     {
-                        if (obj.ToString().ToLower().Contains("chrome"))
+                        if (progId.ToString().ToLower().Contains("chrome"))
                         {
                             defaultBrowser = 1;
                         }
-                        else if (obj.ToString().ToLower().Contains("firefox"))
+                        else if (progId.ToString().ToLower().Contains("firefox"))
                         {
                             defaultBrowser = 2;
                         }
@@ -1173,11 +1173,11 @@ namespace ProdConfig
                             if (File.Exists(persFilename))
                             {
                                 StreamReader sr = new StreamReader(persFilename);
-                                string SearchStr = string.Empty;
+                                string line = string.Empty;
                                 while (!sr.EndOfStream)
                                 {
-                                    SearchStr = sr.ReadLine();
-                                    if (SearchStr.Contains("browser.startup.homepage") && SearchStr.Contains("https://www.bing.com/?pc=HIBF"))
+                                    line = sr.ReadLine();
+                                    if (line.Contains("browser.startup.homepage") && line.Contains("https://www.bing.com/?pc=HIBF"))
                                     {
                                         extensionState = 1;
                                         break;
@@ -1500,13 +1500,13 @@ namespace ProdConfig
                 if (File.Exists(iniFile))
                 {
                     StreamReader sr = new StreamReader(iniFile);
-                    string SearchStr = string.Empty;
+                    string line = string.Empty;
                     while (!sr.EndOfStream)
                     {
-                        SearchStr = sr.ReadLine();
-                        if (SearchStr.ToLower().StartsWith(searchStr.ToLower()))
+                        line = sr.ReadLine();
+                        if (line.ToLower().StartsWith(searchStr.ToLower()))
                         {
-                            retStr = SearchStr.Substring(searchStr.Length);
+                            retStr = line.Substring(searchStr.Length);
                             break;
                         }
                     }
@@ -1514,10 +1514,10 @@ namespace ProdConfig
                     //Remove extra character at the end of the string
                     if (retStr != string.Empty)
                     {
-                        int lnt = retStr.IndexOf("\r");
-                        if (lnt > 0)
+                        int carriageReturnIndex = retStr.IndexOf("\r");
+                        if (carriageReturnIndex > 0)
                         {
-                            retStr = retStr.Substring(0, lnt);
+                            retStr = retStr.Substring(0, carriageReturnIndex);
                         }
                     }
                 }
@@ -1545,11 +1545,11 @@ namespace ProdConfig
                 Assembly resourceAss = Assembly.LoadFile(path + "\\HPSF_Config.dll");
 
                 Stream stream = resourceAss.GetManifestResourceStream("HPSF_Config.HPSF_CONFIG.xml");
-                StreamReader sr1 = new StreamReader(stream);
+                StreamReader reader = new StreamReader(stream);
                 XmlDocument xml = new XmlDocument();
-                xml.LoadXml(sr1.ReadToEnd());
-                sr1.Close();
-                sr1.Dispose();
+                xml.LoadXml(reader.ReadToEnd());
+                reader.Close();
+                reader.Dispose();
                 stream.Close();
                 stream.Dispose();
                 resourceAss = null;
@@ -1571,8 +1571,8 @@ namespace ProdConfig
             string serialNo = string.Empty;
             try
             {
-                ManagementObjectSearcher searcher1 = new ManagementObjectSearcher("\\\\localhost\\root\\cimv2", "Select * from Win32_BIOS");
-                foreach (ManagementObject queryObj in searcher1.Get())
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher("\\\\localhost\\root\\cimv2", "Select * from Win32_BIOS");
+                foreach (ManagementObject queryObj in searcher.Get())
                 {
                     serialNo = queryObj["SerialNumber"].ToString();
                 }
@@ -1810,8 +1810,8 @@ namespace ProdConfig
                     {
                         DebugLog.LogDebugMessage("Device UUID in registry is empty, start to create a new UUID based on serial number hash", DebugLog.IndentType.None);
                     }
-                    Encoding ascii = Encoding.UTF8;
-                    byte[] orgByte = ascii.GetBytes(serialNo);
+                    Encoding utf8 = Encoding.UTF8;
+                    byte[] orgByte = utf8.GetBytes(serialNo);
                     SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
                     byte[] sha1Hash = sha1.ComputeHash(orgByte);
                     Array.Resize(ref sha1Hash, 16);
