@@ -1797,7 +1797,7 @@ namespace ProdConfig
             }
             return UFC;
         }
-        public static string GetDeviceUuid(Microsoft.Win32.RegistryKey deviceKey, string serialNo)
+        public static string GetDeviceUuid(RegistryKey deviceKey, string serialNo)
         {
             string uuid = string.Empty;
             try
@@ -1831,7 +1831,7 @@ namespace ProdConfig
 
         }
 
-        public static string GetDeviceType(Microsoft.Win32.RegistryKey deviceKey)
+        public static string GetDeviceType(RegistryKey deviceKey)
         {
             string type = string.Empty;
             try
@@ -1848,7 +1848,7 @@ namespace ProdConfig
             return type;
         }
 
-        public static string GetDeviceConnectionType(Microsoft.Win32.RegistryKey deviceKey)
+        public static string GetDeviceConnectionType(RegistryKey deviceKey)
         {
             string connectionType = string.Empty;
             try
