@@ -261,7 +261,6 @@ namespace ProdConfig
             string reportUrlToBeUsed = baseUrl + queryUrl;
             string mainModulepath = string.Empty;
             int hpsaMajorVersion = Common.GetHPSAMajorVersion;
-            string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             try
             {
                 if (DebugLog.IsDebug)
@@ -357,9 +356,7 @@ namespace ProdConfig
                             if (dateArray.Length >= 3)
                             {
                                 DateTime lastMeasuredDay = new DateTime(Convert.ToInt32(dateArray[2]), Convert.ToInt32(dateArray[0]), Convert.ToInt32(dateArray[1]));
-                                // Repeat it again in case the local date format is different from tmpDate (international customer)
-                                DateTimeFormatInfo providerInfo = new CultureInfo("en-US", true).DateTimeFormat;
-                                DateTime today = Convert.ToDateTime(DateTime.Today, providerInfo);
+                                DateTime today = DateTime.Today;
                                 if (DebugLog.IsDebug)
                                 {
                                     DebugLog.LogDebugMessage("Last run date is:" + lastMeasuredDay.ToShortDateString() + ", Current date is:" + today.ToShortDateString(), DebugLog.IndentType.None);
@@ -508,8 +505,7 @@ namespace ProdConfig
                 uint parentProcessId = (uint)mbo["ParentProcessId"];
 
                 // Find the process using this pid
-                Process parentProcess = Process.GetProcessById((int)parentProcessId);
-                return parentProcess;
+                return Process.GetProcessById((int)parentProcessId);
             }
             catch (Exception e)
             {
@@ -1267,7 +1263,7 @@ namespace ProdConfig
                 string error = (string)tempKey.GetValue("Report_error", string.Empty);
                 if (!string.IsNullOrEmpty(error))
                 {
-                    url.Append("&error=" + error.ToString());
+                    url.Append("&error=" + error);
                 }
 
                 Version hpsaVersion = new Version(Common.GetHPSAVersion);
