@@ -910,8 +910,8 @@ namespace ProdConfig
                 String OOBE_timestamp = string.Empty;
                 //winbod
                 var osVer = new Version(Common.GetOSVersion());
-                var osVerW7 = new Version("3.0");
-                if (osVer.CompareTo(osVerW7) >= 0)
+                var osVerW8 = new Version("3.0");
+                if (osVer.CompareTo(osVerW8) >= 0)
                 {
                     using (RegistryKey timestampKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\OOBE\Stats"))
                     {
