@@ -384,7 +384,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                 // if this is not reentry of this method, then process the flush
                 if (FlushEntered)
                 {
-                    int i = 0;
+                    int waitedMs = 0;
                     if (waitForFlush)
                     {
                         while (FlushEntered)
@@ -392,11 +392,11 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                             // sleep 5ms,
                             Thread.Sleep(5);
                             System.Windows.Forms.Application.DoEvents();
-                            i += 5;
+                            waitedMs += 5;
 
                             // if more than 5s, quit, and return. This is to ensure 
                             // the debugLog implementation won't be the bottleneck of caller's performance
-                            if (i >= 5000)
+                            if (waitedMs >= 5000)
                                 break;
                         }
                     }
@@ -469,8 +469,8 @@ namespace IXVEVO.SupportFramework.Common.Utilities
         {
             try
             {
-                SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-                FileSystemAccessRule _rule = new FileSystemAccessRule(everyone, FileSystemRights.FullControl, AccessControlType.Allow);
+                SecurityIdentifier builtinUsers = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+                FileSystemAccessRule _rule = new FileSystemAccessRule(builtinUsers, FileSystemRights.FullControl, AccessControlType.Allow);
 
                 if (File.Exists(FileOrFolderName))
                 {
