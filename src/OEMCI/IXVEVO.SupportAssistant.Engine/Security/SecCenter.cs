@@ -99,10 +99,9 @@ namespace IXVEVO.SupportAssistant.Engine.Security
         /// <returns>Returns WSC_SECURITY_PROVIDER_HEALTH enum</returns>
         public static WSC_SECURITY_PROVIDER_HEALTH GetSecurityProviderHealth(WSC_SECURITY_PROVIDER inputValue)
         {
-            int input = (int)inputValue;
             int outValue = -1; // init to -1 to see if API would change it or not
 
-            int result = WscGetSecurityProviderHealth(input, ref outValue);
+            WscGetSecurityProviderHealth((int)inputValue, ref outValue);
 
 
             foreach (WSC_SECURITY_PROVIDER_HEALTH val in Enum.GetValues(typeof(WSC_SECURITY_PROVIDER_HEALTH)))
