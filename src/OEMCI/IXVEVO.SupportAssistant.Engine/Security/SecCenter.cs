@@ -158,14 +158,14 @@ namespace IXVEVO.SupportAssistant.Engine.Security
         public static Dictionary<string, string> GetComputerStatus()
         {
             Dictionary<string, string> computerStatus = new Dictionary<string, string>();
-            Array categoryNameArray = Enum.GetValues(typeof(WSC_SECURITY_PROVIDER));
-            foreach (WSC_SECURITY_PROVIDER categoryValue in categoryNameArray)
+            Array categoryValues = Enum.GetValues(typeof(WSC_SECURITY_PROVIDER));
+            foreach (WSC_SECURITY_PROVIDER categoryValue in categoryValues)
             {
                 if (categoryValue != WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_NONE
                    && categoryValue != WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_ALL)
                 {
-                    WSC_SECURITY_PROVIDER_HEALTH ret = GetSecurityProviderHealth(categoryValue);
-                    computerStatus.Add(categoryValue.ToString().Replace("WSC_SECURITY_PROVIDER_", ""), ret.ToString());
+                    WSC_SECURITY_PROVIDER_HEALTH health = GetSecurityProviderHealth(categoryValue);
+                    computerStatus.Add(categoryValue.ToString().Replace("WSC_SECURITY_PROVIDER_", ""), health.ToString());
                 }
             }
             return computerStatus;
