@@ -39,15 +39,15 @@ namespace IXVEVO.SupportFramework.Common.Security
                 return false;
             }
 
-            string filepath = fileName;
+            string folderPath = fileName;
             if (!Directory.Exists(fileName))
             {
-                filepath = Path.GetDirectoryName(fileName);
+                folderPath = Path.GetDirectoryName(fileName);
             }
 
             try
             {
-                if (JunctionPoint.Exists(filepath))
+                if (JunctionPoint.Exists(folderPath))
                 {
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("Junction points exist: " + fileName);
