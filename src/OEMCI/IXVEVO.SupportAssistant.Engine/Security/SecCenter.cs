@@ -99,10 +99,9 @@ namespace IXVEVO.SupportAssistant.Engine.Security
         /// <returns>Returns WSC_SECURITY_PROVIDER_HEALTH enum</returns>
         public static WSC_SECURITY_PROVIDER_HEALTH GetSecurityProviderHealth(WSC_SECURITY_PROVIDER inputValue)
         {
-            int input = (int)inputValue;
             int outValue = -1; // init to -1 to see if API would change it or not
 
-            int result = WscGetSecurityProviderHealth(input, ref outValue);
+            WscGetSecurityProviderHealth((int)inputValue, ref outValue);
 
 
             foreach (WSC_SECURITY_PROVIDER_HEALTH val in Enum.GetValues(typeof(WSC_SECURITY_PROVIDER_HEALTH)))
@@ -159,14 +158,14 @@ namespace IXVEVO.SupportAssistant.Engine.Security
         public static Dictionary<string, string> GetComputerStatus()
         {
             Dictionary<string, string> computerStatus = new Dictionary<string, string>();
-            Array categoryNameArray = Enum.GetValues(typeof(WSC_SECURITY_PROVIDER));
-            foreach (WSC_SECURITY_PROVIDER categoryValue in categoryNameArray)
+            Array categoryValues = Enum.GetValues(typeof(WSC_SECURITY_PROVIDER));
+            foreach (WSC_SECURITY_PROVIDER categoryValue in categoryValues)
             {
                 if (categoryValue != WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_NONE
                    && categoryValue != WSC_SECURITY_PROVIDER.WSC_SECURITY_PROVIDER_ALL)
                 {
-                    WSC_SECURITY_PROVIDER_HEALTH ret = GetSecurityProviderHealth(categoryValue);
-                    computerStatus.Add(categoryValue.ToString().Replace("WSC_SECURITY_PROVIDER_", ""), ret.ToString());
+                    WSC_SECURITY_PROVIDER_HEALTH health = GetSecurityProviderHealth(categoryValue);
+                    computerStatus.Add(categoryValue.ToString().Replace("WSC_SECURITY_PROVIDER_", ""), health.ToString());
                 }
             }
             return computerStatus;
