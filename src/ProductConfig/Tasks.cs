@@ -87,16 +87,15 @@ namespace ProductConfig
             {
                 if (Thread.CurrentThread.CurrentCulture.ToString().StartsWith("ar"))
                 {
-                    DateTime alt = Convert.ToDateTime(DateTime.Now);
-                    DateTimeFormatInfo Altca = new CultureInfo("en-US", false).DateTimeFormat;
-                    return (Convert.ToDateTime(new DateTime(alt.Year, alt.Month, alt.Day, alt.Hour, alt.Minute, alt.Second), Altca));
+                    DateTime alt = DateTime.Now;
+                    return new DateTime(alt.Year, alt.Month, alt.Day, alt.Hour, alt.Minute, alt.Second);
                 }
                 else
-                    return Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                    return DateTime.Now;
             }
             catch (Exception)
             {
-                return Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                return DateTime.Now;
             }
         }
 
