@@ -87,8 +87,8 @@ namespace ProductConfig
             {
                 if (Thread.CurrentThread.CurrentCulture.ToString().StartsWith("ar"))
                 {
-                    DateTime alt = DateTime.Now;
-                    return new DateTime(alt.Year, alt.Month, alt.Day, alt.Hour, alt.Minute, alt.Second);
+                    DateTime now = DateTime.Now;
+                    return new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
                 }
                 else
                     return DateTime.Now;
@@ -110,8 +110,8 @@ namespace ProductConfig
             {
                 if (Thread.CurrentThread.CurrentCulture.ToString().StartsWith("ar"))
                 {
-                    DateTimeFormatInfo Altca = new CultureInfo("en-US", false).DateTimeFormat;
-                    return dt.ToString("yyyy-MM-ddTHH:mm:ss", Altca);
+                    DateTimeFormatInfo usFormat = new CultureInfo("en-US", false).DateTimeFormat;
+                    return dt.ToString("yyyy-MM-ddTHH:mm:ss", usFormat);
                 }
                 else
                     return dt.ToString("yyyy-MM-ddTHH:mm:ss", new System.Globalization.CultureInfo("en-US"));
