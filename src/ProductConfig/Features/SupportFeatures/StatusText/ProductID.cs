@@ -16,7 +16,7 @@ namespace ProductConfig
         {
             public IntPtr Next;
             public Int32 ComboIndex;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_ADAPTER_NAME_LENGTH + 4)]
             public string AdapterName;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_ADAPTER_DESCRIPTION_LENGTH + 4)]
             public string AdapterDescription;
