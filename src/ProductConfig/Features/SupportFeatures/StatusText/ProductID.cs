@@ -201,16 +201,16 @@ namespace ProductConfig
 
                     byte[] buf = (byte[])rk.GetValue("SMBiosData");
                     rk.Close();
-                    string fbyte = Encoding.Default.GetString(buf);
+                    string smbiosText = Encoding.Default.GetString(buf);
 
                     //FByteString is contained between FBYTE#  and . char
-                    int i = fbyte.IndexOf("FBYTE#");
+                    int i = smbiosText.IndexOf("FBYTE#");
                     if (i < 0)
                     {
                         return null;
                     }
                     i += 6;
-                    int j = fbyte.IndexOf('.', i);
+                    int j = smbiosText.IndexOf('.', i);
                     if (j < 0)
                     {
                         return null;
@@ -221,10 +221,10 @@ namespace ProductConfig
                     //To be on the safer side adding this validation on min and max length
                     if (len < 2 || len > 250)
                         return null;
-                    string name = fbyte.Substring(i, len);
+                    string rawFeatureBytes = smbiosText.Substring(i, len);
 
                     //Remove null characters and spaces
-                    string value = name.Replace("\0", "");
+                    string value = rawFeatureBytes.Replace("\0", "");
                     value = value.Replace(" ", "");
                     return value;
                     
@@ -345,19 +345,19 @@ namespace ProductConfig
             {
                 if (File.Exists(RSFile))
                 {
-                    System.IO.StreamReader File_sr = new System.IO.StreamReader(RSFile);
-                    string str = File_sr.ReadToEnd();
-                    File_sr.Close();
+                    System.IO.StreamReader reader = new System.IO.StreamReader(RSFile);
+                    string fileText = reader.ReadToEnd();
+                    reader.Close();
 
-                    string str2 = str.ToLower();
+                    string lowerFileText = fileText.ToLower();
 
-                    int index = str2.IndexOf(searchStr.ToLower());
+                    int index = lowerFileText.IndexOf(searchStr.ToLower());
                     if (index >= 0)
                     {
-                        int endOfLine = str.IndexOf("\r", index);
+                        int endOfLine = fileText.IndexOf("\r", index);
                         if (endOfLine > 0)
                         {
-                            retval = str.Substring(index + searchStr.Length, endOfLine - index - searchStr.Length);
+                            retval = fileText.Substring(index + searchStr.Length, endOfLine - index - searchStr.Length);
                         }
                     }
                 }
