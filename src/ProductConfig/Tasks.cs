@@ -87,16 +87,15 @@ namespace ProductConfig
             {
                 if (Thread.CurrentThread.CurrentCulture.ToString().StartsWith("ar"))
                 {
-                    DateTime alt = Convert.ToDateTime(DateTime.Now);
-                    DateTimeFormatInfo Altca = new CultureInfo("en-US", false).DateTimeFormat;
-                    return (Convert.ToDateTime(new DateTime(alt.Year, alt.Month, alt.Day, alt.Hour, alt.Minute, alt.Second), Altca));
+                    DateTime now = DateTime.Now;
+                    return new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
                 }
                 else
-                    return Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                    return DateTime.Now;
             }
             catch (Exception)
             {
-                return Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                return DateTime.Now;
             }
         }
 
@@ -111,8 +110,8 @@ namespace ProductConfig
             {
                 if (Thread.CurrentThread.CurrentCulture.ToString().StartsWith("ar"))
                 {
-                    DateTimeFormatInfo Altca = new CultureInfo("en-US", false).DateTimeFormat;
-                    return dt.ToString("yyyy-MM-ddTHH:mm:ss", Altca);
+                    DateTimeFormatInfo usFormat = new CultureInfo("en-US", false).DateTimeFormat;
+                    return dt.ToString("yyyy-MM-ddTHH:mm:ss", usFormat);
                 }
                 else
                     return dt.ToString("yyyy-MM-ddTHH:mm:ss", new System.Globalization.CultureInfo("en-US"));
