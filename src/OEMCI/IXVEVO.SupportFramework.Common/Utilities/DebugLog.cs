@@ -320,10 +320,6 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                 {
                     return;
                 }
-                try
-                {
-                }
-                catch { }
             }
 
             if (clearLog)
