@@ -132,7 +132,7 @@ namespace ProductConfig
                 bool isProperty = false;
                 bool isMethod = false;
                 bool isClass = false;
-                bool isStatic = false;
+                bool needsInstance = false;
 
                 Assembly assembly = null;
                 Type classType = null;
@@ -330,7 +330,7 @@ namespace ProductConfig
                             if (debugLogFlag == 1) DebugLog.LogDebugMessage(logContent + "Constructor is being called for class " + className, DebugLog.IndentType.None);
                             //No way to get this from a member list or a type so let's just accept it
                             isClass = true;
-                            isStatic = true;
+                            needsInstance = true;
                         }
                         else
                         {
@@ -376,7 +376,7 @@ namespace ProductConfig
                 {
                     if (isField)
                     {
-                        isStatic = !fi.IsStatic;
+                        needsInstance = !fi.IsStatic;
                     }
                     else if (isProperty)
                     {
@@ -384,20 +384,20 @@ namespace ProductConfig
                         if (methodInfo == null)
                         {
                             //Assume its not static
-                            isStatic = true;
+                            needsInstance = true;
                         }
                         else
                         {
-                            isStatic = !methodInfo.IsStatic;
+                            needsInstance = !methodInfo.IsStatic;
                         }
                     }
                     else if (isMethod)
                     {
-                        isStatic = !mi.IsStatic;
+                        needsInstance = !mi.IsStatic;
                     }
                 }
 
-                if (isStatic)
+                if (needsInstance)
                 {
                     if (reuseInstance)
                     {
