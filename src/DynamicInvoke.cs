@@ -458,8 +458,7 @@ namespace ProductConfig
                 else if (isMethod)
                 {
                     if (debugLogFlag == 1) DebugLog.LogDebugMessage(logContent + " calling method " + memberName + " and returning", DebugLog.IndentType.Outdent);
-                    object ret = mi.Invoke(classObject, BindingFlags.InvokeMethod, null, args == null ? null : parameters, null);
-                    return ret;
+                    return mi.Invoke(classObject, BindingFlags.InvokeMethod, null, args == null ? null : parameters, null);
                 }
                 else
                 {
