@@ -1041,7 +1041,7 @@ namespace ProductConfig
 
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
-                    double freeSpacePercent = 0;
+                    double usedSpacePercent = 0;
                     if (queryObj["MediaType"] != null && !queryObj["MediaType"].ToString().ToLower().Contains("hard disk")) continue;
 
                     if (index > 2)
@@ -1050,20 +1050,20 @@ namespace ProductConfig
                     double totalFreeSpace = 0;
                     double totalSpace = 0;
 
-                    foreach (ManagementObject b in queryObj.GetRelated("Win32_DiskPartition"))
+                    foreach (ManagementObject partition in queryObj.GetRelated("Win32_DiskPartition"))
                     {
-                        foreach (ManagementBaseObject c in b.GetRelated("Win32_LogicalDisk"))
+                        foreach (ManagementBaseObject logicalDisk in partition.GetRelated("Win32_LogicalDisk"))
                         {
-                            var freeSpace = c["Size"] == null ? "0" : c["Size"].ToString();
-                            var totalProSpace = c["FreeSpace"] == null ? "0" : c["FreeSpace"].ToString();
-                            totalSpace += Convert.ToDouble(freeSpace);
-                            totalFreeSpace += Convert.ToDouble(totalProSpace);
+                            var size = logicalDisk["Size"] == null ? "0" : logicalDisk["Size"].ToString();
+                            var freeSpace = logicalDisk["FreeSpace"] == null ? "0" : logicalDisk["FreeSpace"].ToString();
+                            totalSpace += Convert.ToDouble(size);
+                            totalFreeSpace += Convert.ToDouble(freeSpace);
                         }
                     }
                     if (totalSpace > 0)
-                        freeSpacePercent = (totalSpace - totalFreeSpace) / totalSpace;
-                    freeSpacePercent = Math.Round(freeSpacePercent, 3) * 100;
-                    diskSpace.Add("Disk" + index.ToString() + @"Space", freeSpacePercent.ToString());
+                        usedSpacePercent = (totalSpace - totalFreeSpace) / totalSpace;
+                    usedSpacePercent = Math.Round(usedSpacePercent, 3) * 100;
+                    diskSpace.Add("Disk" + index.ToString() + @"Space", usedSpacePercent.ToString());
                     index++;
                 }
             }
