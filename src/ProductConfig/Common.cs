@@ -45,9 +45,8 @@ namespace ProductConfig
         {
             get
             {
-                bool bIs64BitSystem = File.Exists(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory),
+                return File.Exists(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory),
                     @"Windows\syswow64\notepad.exe"));
-                return bIs64BitSystem;
             }
         }
 
@@ -88,9 +87,7 @@ namespace ProductConfig
         {
             get
             {
-                string path = Path.Combine(GetProgramFilesPath(), @"MellaDor\IXVEVO Support Solutions" + @"\");
-
-                return path;
+                return Path.Combine(GetProgramFilesPath(), @"MellaDor\IXVEVO Support Solutions" + @"\");
             }
         }
 
@@ -290,8 +287,7 @@ namespace ProductConfig
         /// <returns></returns>
         public static string GetAppDataPath()
         {
-            string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            return path;
+            return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         }
         /// <summary>
         /// Returns the valid IXVEVO registry path.
