@@ -728,10 +728,10 @@ namespace ProductConfig
             try
             {
                 string userName = "";
-                System.Management.ObjectQuery objOq1 = new System.Management.ObjectQuery("SELECT * FROM Win32_ComputerSystem");
-                System.Management.ManagementObjectSearcher Search = new System.Management.ManagementObjectSearcher(objOq1);
-                System.Management.ManagementObjectCollection Coll1 = Search.Get();
-                foreach (ManagementObject mobj in Coll1)
+                ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_ComputerSystem");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+                ManagementObjectCollection results = searcher.Get();
+                foreach (ManagementObject mobj in results)
                 {
                     userName = mobj["UserName"].ToString();
                 }
@@ -766,11 +766,11 @@ namespace ProductConfig
             string retValue = "";
             try
             {
-                ObjectQuery obQ = new System.Management.ObjectQuery("Select * from Win32_Process Where Name = 'HPSF.exe'");
-                ManagementObjectSearcher mosearcher = new ManagementObjectSearcher(obQ);
-                if (mosearcher.Get().Count == 0) return retValue;
+                ObjectQuery query = new ObjectQuery("Select * from Win32_Process Where Name = 'HPSF.exe'");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+                if (searcher.Get().Count == 0) return retValue;
 
-                foreach (ManagementObject moProcess in mosearcher.Get())
+                foreach (ManagementObject moProcess in searcher.Get())
                 {
                     String[] saPath = new String[1];
 
@@ -1281,11 +1281,11 @@ namespace ProductConfig
             try
             {
                 string OS = "";
-                ObjectQuery objOq = new System.Management.ObjectQuery("SELECT * FROM Win32_OperatingSystem");
-                ManagementObjectSearcher Search = new System.Management.ManagementObjectSearcher(objOq);
-                ManagementObjectCollection Coll = Search.Get();
+                ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+                ManagementObjectCollection results = searcher.Get();
 
-                foreach (ManagementObject mobj in Coll)
+                foreach (ManagementObject mobj in results)
                 {
                     OS = mobj["Version"].ToString();
                 }
@@ -1303,8 +1303,8 @@ namespace ProductConfig
         /// </summary>
         public static string GetOSVersion()
         {
-            ObjectQuery objOq = new System.Management.ObjectQuery("SELECT * FROM Win32_OperatingSystem");
-            ManagementObjectSearcher Search = new System.Management.ManagementObjectSearcher(objOq);
+            ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
 
             try
             {
@@ -1313,7 +1313,7 @@ namespace ProductConfig
                 String lcDate = "";
                 String OS = "";
 
-                foreach (ManagementObject mobj in Search.Get())
+                foreach (ManagementObject mobj in searcher.Get())
                 {
                     SKU = mobj["OperatingSystemSKU"].ToString() + ".";
                     Ver = mobj["OSArchitecture"].ToString();
@@ -1383,7 +1383,7 @@ namespace ProductConfig
             }
             finally
             {
-                Search.Dispose();
+                searcher.Dispose();
             }
         }
 
@@ -1395,21 +1395,21 @@ namespace ProductConfig
             string sn = string.Empty;
             try
             {
-                System.Management.ObjectQuery objOq1 = new System.Management.ObjectQuery("SELECT * FROM Win32_ComputerSystemProduct");
-                System.Management.ManagementObjectSearcher Search = new System.Management.ManagementObjectSearcher(objOq1);
-                System.Management.ManagementObjectCollection Coll1 = Search.Get();
+                ObjectQuery productQuery = new ObjectQuery("SELECT * FROM Win32_ComputerSystemProduct");
+                ManagementObjectSearcher productSearcher = new ManagementObjectSearcher(productQuery);
+                ManagementObjectCollection productResults = productSearcher.Get();
 
-                foreach (ManagementObject mobj in Coll1)
+                foreach (ManagementObject mobj in productResults)
                 {
                     sn = mobj["IdentifyingNumber"].ToString();
                 }
 
                 if (String.IsNullOrEmpty(sn))
                 {
-                    System.Management.ObjectQuery objOq2 = new System.Management.ObjectQuery("SELECT * FROM Win32_BIOS");
-                    System.Management.ManagementObjectSearcher Search2 = new System.Management.ManagementObjectSearcher(objOq2);
-                    System.Management.ManagementObjectCollection Coll2 = Search2.Get();
-                    foreach (ManagementObject mobj in Coll2)
+                    ObjectQuery biosQuery = new ObjectQuery("SELECT * FROM Win32_BIOS");
+                    ManagementObjectSearcher biosSearcher = new ManagementObjectSearcher(biosQuery);
+                    ManagementObjectCollection biosResults = biosSearcher.Get();
+                    foreach (ManagementObject mobj in biosResults)
                     {
                         sn = mobj["SerialNumber"].ToString();
                     }
