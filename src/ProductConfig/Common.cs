@@ -1309,15 +1309,15 @@ namespace ProductConfig
             try
             {
                 String SKU = "";
-                String Ver = "";
-                String lcDate = "";
+                String architecture = "";
+                String servicePackMajorVersion = "";
                 String OS = "";
 
                 foreach (ManagementObject mobj in searcher.Get())
                 {
                     SKU = mobj["OperatingSystemSKU"].ToString() + ".";
-                    Ver = mobj["OSArchitecture"].ToString();
-                    lcDate = mobj["ServicePackMajorVersion"].ToString();
+                    architecture = mobj["OSArchitecture"].ToString();
+                    servicePackMajorVersion = mobj["ServicePackMajorVersion"].ToString();
                     OS = mobj["Version"].ToString();
                 }
                 String winVer;
@@ -1344,17 +1344,17 @@ namespace ProductConfig
 
                 OS = winVer + SKU;
 
-                if (Ver != null && Ver.Length > 2)
+                if (architecture != null && architecture.Length > 2)
                 {
 
                     //x86-based family
                     //x64-based family
                     //32-bit
                     //64-bit
-                    Ver = Ver.Substring(0, 2);
+                    architecture = architecture.Substring(0, 2);
                 }
 
-                OS = OS + Ver + ".";
+                OS = OS + architecture + ".";
 
                 if (OS.Substring(0, 2) == "5.")
                 {
@@ -1373,7 +1373,7 @@ namespace ProductConfig
                 }
                 else
                 {
-                    OS += lcDate;
+                    OS += servicePackMajorVersion;
                 }
                 return OS;
             }
