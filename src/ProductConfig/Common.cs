@@ -664,7 +664,7 @@ namespace ProductConfig
         /// </summary>
         public static string GetProductNumber()
         {
-            string strProductName = string.Empty;
+            string productNumber = string.Empty;
             try
             {
                 string regPath = ConstantPaths.Devices_HKLM;
@@ -679,18 +679,18 @@ namespace ProductConfig
                 {
                     if (deviceKey != null)
                     {
-                        strProductName = (string)deviceKey.GetValue("SimulateSKU", "");
+                        productNumber = (string)deviceKey.GetValue("SimulateSKU", "");
                     }
                 }
 
-                if (string.IsNullOrEmpty(strProductName))
+                if (string.IsNullOrEmpty(productNumber))
                 {
-                    string productName = "select * from MS_SystemInformation";
-                    using (ManagementObjectSearcher productSearcher = new ManagementObjectSearcher(@"root\wmi", productName))
+                    string query = "select * from MS_SystemInformation";
+                    using (ManagementObjectSearcher productSearcher = new ManagementObjectSearcher(@"root\wmi", query))
                     {
-                        foreach (ManagementObject intrinsic_Object_Product in productSearcher.Get())
+                        foreach (ManagementObject systemInformation in productSearcher.Get())
                         {
-                            strProductName = intrinsic_Object_Product["SystemSKU"].ToString();
+                            productNumber = systemInformation["SystemSKU"].ToString();
                         }
                     }
                 }
@@ -700,7 +700,7 @@ namespace ProductConfig
                 DebugLog.LogDebugMessage("Exception in GetProductNumber:" + e.Message);
             }
 
-            return strProductName;
+            return productNumber;
         }
 
         /// <summary>
