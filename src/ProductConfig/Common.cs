@@ -750,10 +750,10 @@ namespace ProductConfig
         {
             try
             {
-                NTAccount f = new NTAccount(userAccount);
-                SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
-                f = (NTAccount)s.Translate(typeof(NTAccount));
-                return s.ToString();
+                NTAccount account = new NTAccount(userAccount);
+                SecurityIdentifier sid = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
+                account = (NTAccount)sid.Translate(typeof(NTAccount));
+                return sid.ToString();
             }
             catch
             {
@@ -772,10 +772,10 @@ namespace ProductConfig
 
                 foreach (ManagementObject moProcess in searcher.Get())
                 {
-                    String[] saPath = new String[1];
+                    String[] ownerSidArgs = new String[1];
 
-                    moProcess.InvokeMethod("GetOwnerSid", saPath);
-                    retValue = saPath[0];
+                    moProcess.InvokeMethod("GetOwnerSid", ownerSidArgs);
+                    retValue = ownerSidArgs[0];
                     break;
                 }
                 return retValue;
@@ -832,11 +832,11 @@ namespace ProductConfig
             string scanType = "M";
             try
             {
-                Process[] proArr = Process.GetProcessesByName("HPSF");
-                if (proArr.Length != 0)
+                Process[] hpsfProcesses = Process.GetProcessesByName("HPSF");
+                if (hpsfProcesses.Length != 0)
                 {
-                    Process pro = proArr[0];
-                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + pro.Id))
+                    Process hpsfProcess = hpsfProcesses[0];
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + hpsfProcess.Id))
                     {
                         foreach (var @object in searcher.Get())
                         {
@@ -999,7 +999,7 @@ namespace ProductConfig
         /// </summary>
         public static IDictionary<string, string> GetDiskStatus()
         {
-            var ds = new Dictionary<string, string>();
+            var diskStatus = new Dictionary<string, string>();
 
             try
             {
@@ -1012,7 +1012,7 @@ namespace ProductConfig
                         break;
 
                     string status = queryObj["Status"].ToString().Trim();
-                    ds.Add("Disk" + index.ToString(), status);
+                    diskStatus.Add("Disk" + index.ToString(), status);
                     index++;
                 }
             }
@@ -1021,7 +1021,7 @@ namespace ProductConfig
                 DebugLog.LogDebugMessage("Exception in GetDiskStatus:" + ex.Message);
             }
 
-            return ds;
+            return diskStatus;
         }
 
         /// <summary>
@@ -1236,13 +1236,13 @@ namespace ProductConfig
                             return "2"; //Green
                         }
 
-                        ManagementObjectSearcher nps = null;
+                        ManagementObjectSearcher napSearcher = null;
 
                         try
                         {
-                            nps = new ManagementObjectSearcher(@"root\nap", "SELECT * FROM NAP_Client");
+                            napSearcher = new ManagementObjectSearcher(@"root\nap", "SELECT * FROM NAP_Client");
 
-                            foreach (ManagementObject mo in nps.Get())
+                            foreach (ManagementObject mo in napSearcher.Get())
                             {
                                 if ((mo)["napEnabled"].ToString() == "True")
                                 {
@@ -1260,9 +1260,9 @@ namespace ProductConfig
                         }
                         finally
                         {
-                            if (nps != null)
+                            if (napSearcher != null)
                             {
-                                nps.Dispose();
+                                napSearcher.Dispose();
                             }
                         }
                     }
