@@ -45,9 +45,8 @@ namespace ProductConfig
         {
             get
             {
-                bool bIs64BitSystem = File.Exists(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory),
+                return File.Exists(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory),
                     @"Windows\syswow64\notepad.exe"));
-                return bIs64BitSystem;
             }
         }
 
@@ -88,9 +87,7 @@ namespace ProductConfig
         {
             get
             {
-                string path = Path.Combine(GetProgramFilesPath(), @"MellaDor\IXVEVO Support Solutions" + @"\");
-
-                return path;
+                return Path.Combine(GetProgramFilesPath(), @"MellaDor\IXVEVO Support Solutions" + @"\");
             }
         }
 
@@ -290,8 +287,7 @@ namespace ProductConfig
         /// <returns></returns>
         public static string GetAppDataPath()
         {
-            string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            return path;
+            return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         }
         /// <summary>
         /// Returns the valid IXVEVO registry path.
@@ -668,7 +664,7 @@ namespace ProductConfig
         /// </summary>
         public static string GetProductNumber()
         {
-            string strProductName = string.Empty;
+            string productNumber = string.Empty;
             try
             {
                 string regPath = ConstantPaths.Devices_HKLM;
@@ -683,18 +679,18 @@ namespace ProductConfig
                 {
                     if (deviceKey != null)
                     {
-                        strProductName = (string)deviceKey.GetValue("SimulateSKU", "");
+                        productNumber = (string)deviceKey.GetValue("SimulateSKU", "");
                     }
                 }
 
-                if (string.IsNullOrEmpty(strProductName))
+                if (string.IsNullOrEmpty(productNumber))
                 {
-                    string productName = "select * from MS_SystemInformation";
-                    using (ManagementObjectSearcher productSearcher = new ManagementObjectSearcher(@"root\wmi", productName))
+                    string query = "select * from MS_SystemInformation";
+                    using (ManagementObjectSearcher productSearcher = new ManagementObjectSearcher(@"root\wmi", query))
                     {
-                        foreach (ManagementObject intrinsic_Object_Product in productSearcher.Get())
+                        foreach (ManagementObject systemInformation in productSearcher.Get())
                         {
-                            strProductName = intrinsic_Object_Product["SystemSKU"].ToString();
+                            productNumber = systemInformation["SystemSKU"].ToString();
                         }
                     }
                 }
@@ -704,7 +700,7 @@ namespace ProductConfig
                 DebugLog.LogDebugMessage("Exception in GetProductNumber:" + e.Message);
             }
 
-            return strProductName;
+            return productNumber;
         }
 
         /// <summary>
@@ -732,10 +728,10 @@ namespace ProductConfig
             try
             {
                 string userName = "";
-                System.Management.ObjectQuery objOq1 = new System.Management.ObjectQuery("SELECT * FROM Win32_ComputerSystem");
-                System.Management.ManagementObjectSearcher Search = new System.Management.ManagementObjectSearcher(objOq1);
-                System.Management.ManagementObjectCollection Coll1 = Search.Get();
-                foreach (ManagementObject mobj in Coll1)
+                ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_ComputerSystem");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+                ManagementObjectCollection results = searcher.Get();
+                foreach (ManagementObject mobj in results)
                 {
                     userName = mobj["UserName"].ToString();
                 }
@@ -754,10 +750,10 @@ namespace ProductConfig
         {
             try
             {
-                NTAccount f = new NTAccount(userAccount);
-                SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
-                f = (NTAccount)s.Translate(typeof(NTAccount));
-                return s.ToString();
+                NTAccount account = new NTAccount(userAccount);
+                SecurityIdentifier sid = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
+                account = (NTAccount)sid.Translate(typeof(NTAccount));
+                return sid.ToString();
             }
             catch
             {
@@ -770,16 +766,16 @@ namespace ProductConfig
             string retValue = "";
             try
             {
-                ObjectQuery obQ = new System.Management.ObjectQuery("Select * from Win32_Process Where Name = 'HPSF.exe'");
-                ManagementObjectSearcher mosearcher = new ManagementObjectSearcher(obQ);
-                if (mosearcher.Get().Count == 0) return retValue;
+                ObjectQuery query = new ObjectQuery("Select * from Win32_Process Where Name = 'HPSF.exe'");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+                if (searcher.Get().Count == 0) return retValue;
 
-                foreach (ManagementObject moProcess in mosearcher.Get())
+                foreach (ManagementObject moProcess in searcher.Get())
                 {
-                    String[] saPath = new String[1];
+                    String[] ownerSidArgs = new String[1];
 
-                    moProcess.InvokeMethod("GetOwnerSid", saPath);
-                    retValue = saPath[0];
+                    moProcess.InvokeMethod("GetOwnerSid", ownerSidArgs);
+                    retValue = ownerSidArgs[0];
                     break;
                 }
                 return retValue;
@@ -836,11 +832,11 @@ namespace ProductConfig
             string scanType = "M";
             try
             {
-                Process[] proArr = Process.GetProcessesByName("HPSF");
-                if (proArr.Length != 0)
+                Process[] hpsfProcesses = Process.GetProcessesByName("HPSF");
+                if (hpsfProcesses.Length != 0)
                 {
-                    Process pro = proArr[0];
-                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + pro.Id))
+                    Process hpsfProcess = hpsfProcesses[0];
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + hpsfProcess.Id))
                     {
                         foreach (var @object in searcher.Get())
                         {
@@ -1003,7 +999,7 @@ namespace ProductConfig
         /// </summary>
         public static IDictionary<string, string> GetDiskStatus()
         {
-            var ds = new Dictionary<string, string>();
+            var diskStatus = new Dictionary<string, string>();
 
             try
             {
@@ -1016,7 +1012,7 @@ namespace ProductConfig
                         break;
 
                     string status = queryObj["Status"].ToString().Trim();
-                    ds.Add("Disk" + index.ToString(), status);
+                    diskStatus.Add("Disk" + index.ToString(), status);
                     index++;
                 }
             }
@@ -1025,7 +1021,7 @@ namespace ProductConfig
                 DebugLog.LogDebugMessage("Exception in GetDiskStatus:" + ex.Message);
             }
 
-            return ds;
+            return diskStatus;
         }
 
         /// <summary>
@@ -1041,7 +1037,7 @@ namespace ProductConfig
 
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
-                    double freeSpacePercent = 0;
+                    double usedSpacePercent = 0;
                     if (queryObj["MediaType"] != null && !queryObj["MediaType"].ToString().ToLower().Contains("hard disk")) continue;
 
                     if (index > 2)
@@ -1050,20 +1046,20 @@ namespace ProductConfig
                     double totalFreeSpace = 0;
                     double totalSpace = 0;
 
-                    foreach (ManagementObject b in queryObj.GetRelated("Win32_DiskPartition"))
+                    foreach (ManagementObject partition in queryObj.GetRelated("Win32_DiskPartition"))
                     {
-                        foreach (ManagementBaseObject c in b.GetRelated("Win32_LogicalDisk"))
+                        foreach (ManagementBaseObject logicalDisk in partition.GetRelated("Win32_LogicalDisk"))
                         {
-                            var freeSpace = c["Size"] == null ? "0" : c["Size"].ToString();
-                            var totalProSpace = c["FreeSpace"] == null ? "0" : c["FreeSpace"].ToString();
-                            totalSpace += Convert.ToDouble(freeSpace);
-                            totalFreeSpace += Convert.ToDouble(totalProSpace);
+                            var size = logicalDisk["Size"] == null ? "0" : logicalDisk["Size"].ToString();
+                            var freeSpace = logicalDisk["FreeSpace"] == null ? "0" : logicalDisk["FreeSpace"].ToString();
+                            totalSpace += Convert.ToDouble(size);
+                            totalFreeSpace += Convert.ToDouble(freeSpace);
                         }
                     }
                     if (totalSpace > 0)
-                        freeSpacePercent = (totalSpace - totalFreeSpace) / totalSpace;
-                    freeSpacePercent = Math.Round(freeSpacePercent, 3) * 100;
-                    diskSpace.Add("Disk" + index.ToString() + @"Space", freeSpacePercent.ToString());
+                        usedSpacePercent = (totalSpace - totalFreeSpace) / totalSpace;
+                    usedSpacePercent = Math.Round(usedSpacePercent, 3) * 100;
+                    diskSpace.Add("Disk" + index.ToString() + @"Space", usedSpacePercent.ToString());
                     index++;
                 }
             }
@@ -1240,13 +1236,13 @@ namespace ProductConfig
                             return "2"; //Green
                         }
 
-                        ManagementObjectSearcher nps = null;
+                        ManagementObjectSearcher napSearcher = null;
 
                         try
                         {
-                            nps = new ManagementObjectSearcher(@"root\nap", "SELECT * FROM NAP_Client");
+                            napSearcher = new ManagementObjectSearcher(@"root\nap", "SELECT * FROM NAP_Client");
 
-                            foreach (ManagementObject mo in nps.Get())
+                            foreach (ManagementObject mo in napSearcher.Get())
                             {
                                 if ((mo)["napEnabled"].ToString() == "True")
                                 {
@@ -1264,9 +1260,9 @@ namespace ProductConfig
                         }
                         finally
                         {
-                            if (nps != null)
+                            if (napSearcher != null)
                             {
-                                nps.Dispose();
+                                napSearcher.Dispose();
                             }
                         }
                     }
@@ -1285,11 +1281,11 @@ namespace ProductConfig
             try
             {
                 string OS = "";
-                ObjectQuery objOq = new System.Management.ObjectQuery("SELECT * FROM Win32_OperatingSystem");
-                ManagementObjectSearcher Search = new System.Management.ManagementObjectSearcher(objOq);
-                ManagementObjectCollection Coll = Search.Get();
+                ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+                ManagementObjectCollection results = searcher.Get();
 
-                foreach (ManagementObject mobj in Coll)
+                foreach (ManagementObject mobj in results)
                 {
                     OS = mobj["Version"].ToString();
                 }
@@ -1307,21 +1303,21 @@ namespace ProductConfig
         /// </summary>
         public static string GetOSVersion()
         {
-            ObjectQuery objOq = new System.Management.ObjectQuery("SELECT * FROM Win32_OperatingSystem");
-            ManagementObjectSearcher Search = new System.Management.ManagementObjectSearcher(objOq);
+            ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
 
             try
             {
                 String SKU = "";
-                String Ver = "";
-                String lcDate = "";
+                String architecture = "";
+                String servicePackMajorVersion = "";
                 String OS = "";
 
-                foreach (ManagementObject mobj in Search.Get())
+                foreach (ManagementObject mobj in searcher.Get())
                 {
                     SKU = mobj["OperatingSystemSKU"].ToString() + ".";
-                    Ver = mobj["OSArchitecture"].ToString();
-                    lcDate = mobj["ServicePackMajorVersion"].ToString();
+                    architecture = mobj["OSArchitecture"].ToString();
+                    servicePackMajorVersion = mobj["ServicePackMajorVersion"].ToString();
                     OS = mobj["Version"].ToString();
                 }
                 String winVer;
@@ -1348,17 +1344,17 @@ namespace ProductConfig
 
                 OS = winVer + SKU;
 
-                if (Ver != null && Ver.Length > 2)
+                if (architecture != null && architecture.Length > 2)
                 {
 
                     //x86-based family
                     //x64-based family
                     //32-bit
                     //64-bit
-                    Ver = Ver.Substring(0, 2);
+                    architecture = architecture.Substring(0, 2);
                 }
 
-                OS = OS + Ver + ".";
+                OS = OS + architecture + ".";
 
                 if (OS.Substring(0, 2) == "5.")
                 {
@@ -1377,7 +1373,7 @@ namespace ProductConfig
                 }
                 else
                 {
-                    OS += lcDate;
+                    OS += servicePackMajorVersion;
                 }
                 return OS;
             }
@@ -1387,7 +1383,7 @@ namespace ProductConfig
             }
             finally
             {
-                Search.Dispose();
+                searcher.Dispose();
             }
         }
 
@@ -1399,21 +1395,21 @@ namespace ProductConfig
             string sn = string.Empty;
             try
             {
-                System.Management.ObjectQuery objOq1 = new System.Management.ObjectQuery("SELECT * FROM Win32_ComputerSystemProduct");
-                System.Management.ManagementObjectSearcher Search = new System.Management.ManagementObjectSearcher(objOq1);
-                System.Management.ManagementObjectCollection Coll1 = Search.Get();
+                ObjectQuery productQuery = new ObjectQuery("SELECT * FROM Win32_ComputerSystemProduct");
+                ManagementObjectSearcher productSearcher = new ManagementObjectSearcher(productQuery);
+                ManagementObjectCollection productResults = productSearcher.Get();
 
-                foreach (ManagementObject mobj in Coll1)
+                foreach (ManagementObject mobj in productResults)
                 {
                     sn = mobj["IdentifyingNumber"].ToString();
                 }
 
                 if (String.IsNullOrEmpty(sn))
                 {
-                    System.Management.ObjectQuery objOq2 = new System.Management.ObjectQuery("SELECT * FROM Win32_BIOS");
-                    System.Management.ManagementObjectSearcher Search2 = new System.Management.ManagementObjectSearcher(objOq2);
-                    System.Management.ManagementObjectCollection Coll2 = Search2.Get();
-                    foreach (ManagementObject mobj in Coll2)
+                    ObjectQuery biosQuery = new ObjectQuery("SELECT * FROM Win32_BIOS");
+                    ManagementObjectSearcher biosSearcher = new ManagementObjectSearcher(biosQuery);
+                    ManagementObjectCollection biosResults = biosSearcher.Get();
+                    foreach (ManagementObject mobj in biosResults)
                     {
                         sn = mobj["SerialNumber"].ToString();
                     }
