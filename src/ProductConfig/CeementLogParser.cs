@@ -61,7 +61,7 @@ namespace ProductConfig
                     }
 
                     var previousEvent = GetPreviousEvents(previousEvents);
-                    var hddFailed = false;
+                    var batteryFailed = false;
                     var logFailOnceCount = batteryAttributes.Where(attribute => attribute["FailureID"] != "OK").Count();
                     foreach (var batteryAttribute in batteryAttributes)
                     {
@@ -78,9 +78,9 @@ namespace ProductConfig
                         var hasNoErr = (0 <= value && value <= 4);
                         if (!hasNoErr)
                         {
-                            hddFailed = true;
+                            batteryFailed = true;
                             string eId = null;
-                            string d5 = batteryAttribute["instance"];
+                            string instance = batteryAttribute["instance"];
                             if ((32 <= value && value <= 36) || (48 <= value && value <= 52))
                             {
                                 eId = null;
@@ -89,10 +89,10 @@ namespace ProductConfig
                             {
                                 if ((64 <= value && value <= 66) || ((68 <= value && value <= 73) || (112 <= value && value <= 116)))
                                 {
-                                    eId = (d5 == "0" ? "601" : "602");
+                                    eId = (instance == "0" ? "601" : "602");
                                 }
                             }
-                            if (d5 == "0")
+                            if (instance == "0")
                             {
 
                                 var serialNumber = batteryAttribute["SerialNumber"];
@@ -107,10 +107,10 @@ namespace ProductConfig
                                         var index = item.Index;
                                         if (index.Contains("1"))
                                         {
-                                            var tmp2 = batteryAttributes.Where(b => b["instance"] == "1" && b["FailureID"].Contains("OK")).Count() != 0;
+                                            var otherBatteryOk = batteryAttributes.Where(b => b["instance"] == "1" && b["FailureID"].Contains("OK")).Count() != 0;
                                             var tmpErrid = "0";
                                             var tmpFailId = "0";
-                                            if (!tmp2)
+                                            if (!otherBatteryOk)
                                             {
                                                 tmpErrid = item.ErrorId;
                                                 tmpFailId = item.FailureId;
@@ -125,7 +125,7 @@ namespace ProductConfig
                                     }
                                 }
                             }
-                            else if (d5 == "1")
+                            else if (instance == "1")
                             {
                                 var tmpValue = string.Empty;
                                 if (lastEvent&& logFailOnceCount != 2)
@@ -136,10 +136,10 @@ namespace ProductConfig
                                         var index = item.Index;
                                         if (index.Contains("0"))
                                         {
-                                            var tmp2 = batteryAttributes.Where(b => b["instance"] == "0" && b["FailureID"].Contains("OK")).Count() != 0;
+                                            var otherBatteryOk = batteryAttributes.Where(b => b["instance"] == "0" && b["FailureID"].Contains("OK")).Count() != 0;
                                             var tmpErrid = "0";
                                             var tmpFailId = "0";
-                                            if (!tmp2)
+                                            if (!otherBatteryOk)
                                             {
                                                 tmpErrid = item.ErrorId;
                                                 tmpFailId = item.FailureId;
@@ -161,12 +161,12 @@ namespace ProductConfig
                             }
                         }
                     }
-                    if (!hddFailed)
+                    if (!batteryFailed)
                     {
                         var StoreValues = previousEvent.Where(e => e.Category == "Battery.Health").ToList();
 
                         var storeValuesCount = StoreValues.Count();
-                        var hddCategory = "Battery.Health";
+                        var batteryCategory = "Battery.Health";
                         var eventDate = DateTime.Now.ToUniversalTime();
                         var date = string.Format("{0}-{1}-{2}T{3}:{4}:{5}Z", eventDate.Year, eventDate.Month.ToString("D2"), eventDate.Day.ToString("D2"), eventDate.Hour.ToString("D2"), eventDate.Minute.ToString("D2"), eventDate.Second.ToString("D2"));
 
@@ -196,7 +196,7 @@ namespace ProductConfig
                                     failureId = battery["FailureID"];
                                 }
                             }
-                            events.Add(new Event() { Category = hddCategory, Value = value, EventDate = date, ErrorId = "0", FailureId = failureId, ComponentSN = sn, Index = index });
+                            events.Add(new Event() { Category = batteryCategory, Value = value, EventDate = date, ErrorId = "0", FailureId = failureId, ComponentSN = sn, Index = index });
                         }
                     }
 
@@ -249,13 +249,13 @@ namespace ProductConfig
                                             var index = item.Index;
                                             if (index.Contains("1"))
                                             {
-                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "1").Count() != 0;
+                                                var otherDiskInResults = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "1").Count() != 0;
                                                 var tmpErrid = "0";
                                                 var tmpFailId = "0";
-                                                var tmpIndex = "0";
-                                                if (!tmp2)
+                                                var tmpValue = "0";
+                                                if (!otherDiskInResults)
                                                 {
-                                                    tmpIndex = item.Value;
+                                                    tmpValue = item.Value;
                                                     tmpErrid = item.ErrorId;
                                                     tmpFailId = item.FailureId;
                                                 }
@@ -263,7 +263,7 @@ namespace ProductConfig
                                                 var eventDate2 = item.EventDate;
                                                 var sn2 = item.ComponentSN;
 
-                                                events.Add(new Event() { Category = category2, Value = tmpIndex, EventDate = eventDate2, ErrorId = tmpErrid, FailureId = tmpFailId, ComponentSN = sn2, Index = index });
+                                                events.Add(new Event() { Category = category2, Value = tmpValue, EventDate = eventDate2, ErrorId = tmpErrid, FailureId = tmpFailId, ComponentSN = sn2, Index = index });
                                             }
                                         }
                                     }
@@ -278,13 +278,13 @@ namespace ProductConfig
                                             var index = item.Index;
                                             if (index.Contains("0"))
                                             {
-                                                var tmp2 = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "0").Count() != 0;
+                                                var otherDiskInResults = hddAttributes.Where(h => h.Keys.Contains("z31") && h["z31"] == "0").Count() != 0;
                                                 var tmpErrid = "0";
                                                 var tmpFailId = "0";
-                                                var tmpIndex = "0";
-                                                if (!tmp2)
+                                                var tmpValue = "0";
+                                                if (!otherDiskInResults)
                                                 {
-                                                    tmpIndex = item.Value;
+                                                    tmpValue = item.Value;
                                                     tmpErrid = item.ErrorId;
                                                     tmpFailId = item.FailureId;
                                                 }
@@ -293,7 +293,7 @@ namespace ProductConfig
                                                 var eventDate2 = item.EventDate;
                                                 var sn2 = item.ComponentSN;
                                                 
-                                                events.Add(new Event() { Category = category2, Value = tmpIndex, EventDate = eventDate2, ErrorId = tmpErrid, FailureId = tmpFailId, ComponentSN = sn2, Index = index });
+                                                events.Add(new Event() { Category = category2, Value = tmpValue, EventDate = eventDate2, ErrorId = tmpErrid, FailureId = tmpFailId, ComponentSN = sn2, Index = index });
                                             }
                                         }
                                     }
