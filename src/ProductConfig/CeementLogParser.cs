@@ -127,7 +127,6 @@ namespace ProductConfig
                             }
                             else if (instance == "1")
                             {
-                                var tmpValue = string.Empty;
                                 if (lastEvent&& logFailOnceCount != 2)
                                 {
                                     var StoreValues = previousEvent.Where(e => e.Category == "Battery.Health").ToList();
