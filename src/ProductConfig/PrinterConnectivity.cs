@@ -27,10 +27,10 @@ namespace ProductConfig
                 string productType = (string)deviceKey.GetValue("ProductType", "1");
                 if (productType == "1" && !string.IsNullOrEmpty(location))
                 {
-                    DirectoryInfo df = new DirectoryInfo(deviceFolder + serialNo);
-                    if (df.Exists)
+                    DirectoryInfo deviceDirectory = new DirectoryInfo(deviceFolder + serialNo);
+                    if (deviceDirectory.Exists)
                     {
-                        FileInfo[] fileInfos = df.GetFiles("*.xml");
+                        FileInfo[] fileInfos = deviceDirectory.GetFiles("*.xml");
                         if (fileInfos.Length > 0)
                         {
                             if (fileInfos.Length == 1 && fileInfos[0].Name.StartsWith("Specification"))
@@ -96,11 +96,11 @@ namespace ProductConfig
                     string lastRunScanTime = rootKey.GetValue("LastRunScanMessage", "").ToString();
                     if (!string.IsNullOrEmpty(lastRunScanTime))
                     {
-                        string[] tmp = lastRunScanTime.Split('+');
-                        if (tmp.Length >= 6)
+                        string[] dateParts = lastRunScanTime.Split('+');
+                        if (dateParts.Length >= 6)
                         {
                             DateTimeFormatInfo dtFormat = new CultureInfo("en-US", true).DateTimeFormat;
-                            string strConvertDate = tmp[2] + "-" + tmp[0] + "-" + tmp[1] + " " + tmp[3] + ":" + tmp[4] + ":" + tmp[5];
+                            string strConvertDate = dateParts[2] + "-" + dateParts[0] + "-" + dateParts[1] + " " + dateParts[3] + ":" + dateParts[4] + ":" + dateParts[5];
                             DateTime lastRunUTCDate = Convert.ToDateTime(strConvertDate, dtFormat).ToUniversalTime();
 
                             DateTime updateTimeToday = Convert.ToDateTime(DateTime.Today, dtFormat);
