@@ -103,7 +103,6 @@ namespace ProductConfig
                             string strConvertDate = dateParts[2] + "-" + dateParts[0] + "-" + dateParts[1] + " " + dateParts[3] + ":" + dateParts[4] + ":" + dateParts[5];
                             DateTime lastRunUTCDate = Convert.ToDateTime(strConvertDate, dtFormat).ToUniversalTime();
 
-                            DateTime updateTimeToday = Convert.ToDateTime(DateTime.Today, dtFormat);
                             if (DebugLog.IsDebug) DebugLog.LogDebugMessage("Last run date is:" + lastRunUTCDate.ToLocalTime() + ", file modify date is:" + fileModifyTime.ToLocalTime());
 
                             TimeSpan sp = fileModifyTime - lastRunUTCDate;
