@@ -5,7 +5,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using ConstantPaths = ProductConfig.ConstantPaths;
 using System.Runtime.InteropServices;
 
 namespace ProductConfig
