@@ -106,8 +106,8 @@ namespace ProductConfig
                 {
                     foreach (XmlNode node in nodelist)
                     {
-                        XmlNode nameNode = node.SelectSingleNode("dd:ConsumablePercentageLevelRemaining", nsmgr);
-                        if (nameNode == null)
+                        XmlNode levelNode = node.SelectSingleNode("dd:ConsumablePercentageLevelRemaining", nsmgr);
+                        if (levelNode == null)
                         {
                             continue;
                         }
@@ -119,7 +119,7 @@ namespace ProductConfig
                             InkToner InkNode = new InkToner();
                             InkNode.Type = consumableType;
                             InkNode.Cartridge = new Cartridge();
-                            InkNode.Cartridge.L = nameNode.InnerText.ToLower();
+                            InkNode.Cartridge.L = levelNode.InnerText.ToLower();
                             InkNode.Cartridge.N = node.SelectSingleNode("dd:ConsumableLabelCode", nsmgr) != null ? node.SelectSingleNode("dd:ConsumableLabelCode", nsmgr).InnerText : "";
                             InkNode.Cartridge.S = node.SelectSingleNode("dd:ConsumableLifeState/dd:ConsumableState", nsmgr) != null ? node.SelectSingleNode("dd:ConsumableLifeState/dd:ConsumableState", nsmgr).InnerText : "";
                             InkNode.Cartridge.M = node.SelectSingleNode("dd:ProductNumber", nsmgr) != null ? node.SelectSingleNode("dd:ProductNumber", nsmgr).InnerText : "";
@@ -261,7 +261,7 @@ namespace ProductConfig
         {
             string keyEventCode = string.Empty;
             string keyTotalImpressions = string.Empty;
-            var temp = new List<Tuple<string, string>>();
+            var eventCodes = new List<Tuple<string, string>>();
             try
             {
                 string xmlFilename = mainFolder + serialNumber + "\\ProductLogsDyn.xml";
@@ -293,7 +293,7 @@ namespace ProductConfig
                             keyEventCode = node.SelectSingleNode("dd:EventCode", ns) != null ? node.SelectSingleNode("dd:EventCode", ns).InnerText.ToLower() : "";
                             keyTotalImpressions = node.SelectSingleNode("dd:TotalImpressions", ns) != null ? node.SelectSingleNode("dd:TotalImpressions", ns).InnerText.ToLower() : "";
                             //there may have the same EventCode at the same day, so don't use dictionary.
-                            temp.Add(new Tuple<string, string>(keyEventCode, keyTotalImpressions));
+                            eventCodes.Add(new Tuple<string, string>(keyEventCode, keyTotalImpressions));
                         }
                     }
                 }
@@ -308,7 +308,7 @@ namespace ProductConfig
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("Exception in GetEventCode method:" + e.Message);
             }
-            return temp;
+            return eventCodes;
         }
 
         /// <summary>
@@ -320,7 +320,7 @@ namespace ProductConfig
         {
             try
             {
-                bool flag = true;
+                bool eventCodesUnchanged = true;
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("start build UsageHistory for printer:" + serialNumber);
                 string jsonFileName = mainFolder + serialNumber + "\\UsageHistory.json";
@@ -369,7 +369,7 @@ namespace ProductConfig
                             DebugLog.LogDebugMessage("Add the eventCodes node for new added printer:" + serialNumber);
                         if (tuples.Count() != 0)
                         {
-                            flag = false;
+                            eventCodesUnchanged = false;
                             usageInfo.UsageHistory.EventCodes.Add(new EventCode() { D = ProductUsageDynModifyTime, C = string.Join(",", tuples.Select(item => item.Item1 + "(" + item.Item2 + ")").Distinct()) });
                         }
                     }
@@ -384,22 +384,22 @@ namespace ProductConfig
                             StringBuilder strBuilder = new StringBuilder();
                             foreach (var item in tuples)
                             {
-                                string temps = item.Item1 + "(" + item.Item2 + ")";
-                                if (lastEventCodes.C.Contains(temps))
+                                string eventCodeEntry = item.Item1 + "(" + item.Item2 + ")";
+                                if (lastEventCodes.C.Contains(eventCodeEntry))
                                 {
                                     break;
                                 }
                                 else
                                 {
-                                    flag = false;
-                                    if (!strBuilder.ToString().Contains(temps))
+                                    eventCodesUnchanged = false;
+                                    if (!strBuilder.ToString().Contains(eventCodeEntry))
                                     {
-                                        strBuilder.Append(temps + ",");
+                                        strBuilder.Append(eventCodeEntry + ",");
                                     }
                                 }
                             }
 
-                            if (flag == false)
+                            if (eventCodesUnchanged == false)
                             {
                                 string newEventCodes = strBuilder.ToString().TrimEnd(',');
                                 if (DebugLog.IsDebug)
@@ -424,7 +424,7 @@ namespace ProductConfig
                 File.WriteAllText(jsonFileName, outputData);
 
                 //set the eventcodes info before send the data to cloud.
-                if (flag == false)
+                if (eventCodesUnchanged == false)
                 {
                     SetEventCodes(deviceKey, usageInfo.UsageHistory.EventCodes, serialNumber);
                 }
@@ -510,7 +510,7 @@ namespace ProductConfig
         /// <returns>XmlNodeList</returns>
         public static XmlNodeList GetNodeListFromDynFile(string serialNumber, ref XmlNamespaceManager nsmgr)
         {
-            XmlNodeList templist = null;
+            XmlNodeList consumableNodes = null;
             try
             {
                 string xmlFilename = mainFolder + serialNumber + "\\ConsumableConfigDyn.xml";
@@ -518,7 +518,7 @@ namespace ProductConfig
                 {
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("ConsumableConfigDyn.xml file not exist for " + serialNumber);
-                    return templist;
+                    return consumableNodes;
                 }
 
                 XmlDocument xmlFile = new XmlDocument();
@@ -539,14 +539,14 @@ namespace ProductConfig
                     }
                     nsmgr.AddNamespace(namespaceName, attr.Value);
                 }
-                templist = xmlFile.DocumentElement.SelectNodes("ccdyn:ConsumableInfo", nsmgr);
+                consumableNodes = xmlFile.DocumentElement.SelectNodes("ccdyn:ConsumableInfo", nsmgr);
             }
             catch (Exception e)
             {
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("Exception in GetNodeListFromDynFile method: " + e.Message);
             }
-            return templist;
+            return consumableNodes;
         }
     }
 
